@@ -8,10 +8,10 @@ namespace MahApps.Metro.IconPacks
     public enum PackIconMaterialKind
     {
         None,
-        Alert, BackupRestore, Calendar, CalendarBlank, CalendarRemove, Cancel, Check, ChevronLeft, ChevronRight,
-        Clock, ClockOutline, Close, Eye, EyeOff, FileDocument, FileExcel, FileImage, FileMusic, FileOutline,
+        Account, Alert, BackupRestore, Calendar, CalendarBlank, CalendarRemove, Cancel, Check, ChevronLeft, ChevronRight,
+        Clock, ClockOutline, Close, Download, Eye, EyeOff, FileDocument, FileExcel, FileImage, FileMusic, FileOutline,
         FilePdfBox, FilePowerpoint, FileVideo, FileWord, Folder, FolderNetwork, FolderZip, HarddiskExternal,
-        ServerNetwork, ShieldAlertOutline, ShieldCheckOutline
+        Monitor, ServerNetwork, ShieldAlertOutline, ShieldCheckOutline
     }
 
     /// <summary>Icône : place réservée, sans dessin.</summary>
