@@ -12,7 +12,7 @@ namespace CalreZo.Tests;
 public class LocalizationTests
 {
     private static readonly Regex Call = new(@"(?:\bLoc\.|(?<![\w.]))(T|F|Count)\(");
-    private static readonly Regex Branch = new(@"(?:^|[?:])\s*""(\w+)""");
+    private static readonly Regex Branch = new(@"(?:^|[?:])\s*""(\w+)""(?!\s*\+)");
     private static readonly Regex XamlKey = new(@"\{Binding\s+(?:Path=)?\[(\w+)\]");
 
     private static IReadOnlyDictionary<string, string> French => LocalizationManager.Instance.Translations["fr"];
