@@ -9,7 +9,7 @@ public class HistoryTests
     [Fact]
     public async Task Historique_UneEntreeParExecution_RelueEtPurgee()
     {
-        var file = Path.Combine(TestEnvironment.DataFolder, "history.json");
+        var file = Path.Combine(Directory.CreateDirectory(TestEnvironment.DataFolder).FullName, "history.json");
         File.Delete(file);
         File.Delete(file + ".bak");
         var history = new BackupHistoryService();
