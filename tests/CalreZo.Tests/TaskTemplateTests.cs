@@ -24,6 +24,7 @@ public class TaskTemplateTests
             Assert.Equal(template.ExtraExclusions, ExclusionFilter.Normalize(template.ExtraExclusions));
             Assert.All(template.SourcePaths, p => Assert.True(Directory.Exists(p)));
             Assert.True(template.VersionsToKeep > 0);
+            Assert.DoesNotContain("[", template.Title + template.Description + template.SettingsSummary);
         }
     }
 }
