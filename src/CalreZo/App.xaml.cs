@@ -257,7 +257,7 @@ namespace CalreZo
                     startupSettings.WelcomeShown = true;
                     AppSettingsService.Instance.Save(startupSettings);
                     Dispatcher.BeginInvoke(new Action(() =>
-                        TaskTemplateWindow.ShowNewTaskFlow(mainWindow, firstTask: true)),
+                        TaskTemplateWindow.ShowNewTaskFlow(mainWindow, welcome: true)),
                         DispatcherPriority.ApplicationIdle);
                 }
 

@@ -605,7 +605,7 @@ namespace CalreZo.ViewModels
                     };
 
                     BackupResult result = await _schedulerService.ExecuteTaskAsync(
-                        taskVm.Task, cancellationTokenSource.Token, BackupTrigger.Manual, askUser: askUser, skipRansomwareCheck: skipRansomwareCheck);
+                        taskVm.Task, cancellationTokenSource.Token, BackupTrigger.Manual, confirmSuspicious: askUser, skipRansomwareCheck: skipRansomwareCheck);
 
                     // Mettre à jour le résultat
                     taskVm.LastResult = result;

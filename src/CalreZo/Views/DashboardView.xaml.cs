@@ -72,7 +72,7 @@ namespace CalreZo.Views
 
                 int successCount = sessionHistory.Count(h => h.Status == Models.BackupStatus.Success);
                 int warningCount = sessionHistory.Count(h =>
-                    h.Status == Models.BackupStatus.Cancelled || h.Status == Models.BackupStatus.UnkownError);
+                    h.Status == Models.BackupStatus.Cancelled || h.Status == Models.BackupStatus.Warning);
 
                 vm.UpdateStatistics(
                     taskManager.Tasks.Count(t => t.IsActive),
