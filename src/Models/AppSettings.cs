@@ -13,6 +13,8 @@ namespace CalreZo.Models
         public bool WelcomeShown { get; set; }
         public bool MinimizeToTray { get; set; } = true;
         public bool StartWithWindows { get; set; }
+        /// <summary>Adresse du document JSON de la dernière version ({"version": "x.y.z"}) ; vide : pas de vérification.</summary>
+        public string UpdateCheckUrl { get; set; } = "";
 
         // Conditions d'utilisation
         public string? AcceptedTermsVersion { get; set; }

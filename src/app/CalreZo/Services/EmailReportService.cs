@@ -328,9 +328,6 @@ public sealed class EmailReportService : IDisposable
         foreach (var value in list) lines.Add("  - " + value);
     }
 
-    private static string StatusText(BackupStatus status) =>
-        StatusText((CalreZo.Models.BackupStatus)status);
-
     private static string StatusText(CalreZo.Models.BackupStatus status) => status switch
     {
         CalreZo.Models.BackupStatus.Success => Loc.T("Status_Success"),
