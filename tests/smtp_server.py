@@ -5,10 +5,10 @@
 chaque message reçu est écrit, décodé, dans DOSSIER/<horodatage>.json (from, to, subject, body).
 Usage : smtp_server.py DOSSIER PORT
 """
-import json, pathlib, sys, threading, time
+import json, pathlib, sys, threading, time, warnings
 from email import message_from_bytes, policy
 from aiosmtpd.controller import Controller
-from aiosmtpd.smtp import AuthResult, LoginPassword
+from aiosmtpd.smtp import SMTP, AuthResult, LoginPassword
 
 USER, PASSWORD = b"calrezo", b"motdepasse-test"
 
@@ -28,6 +28,18 @@ class Handler:
         return "250 OK"
 
 
+class CaseInsensitiveAuth(SMTP):
+    """aiosmtpd 1.4 ne reconnaît le mécanisme qu'en majuscules ; .NET envoie « AUTH login »."""
+    async def smtp_AUTH(self, arg):
+        mechanism, _, rest = (arg or "").partition(" ")
+        return await super().smtp_AUTH(f"{mechanism.upper()} {rest}".strip())
+
+
+class AuthController(Controller):
+    def factory(self):
+        return CaseInsensitiveAuth(self.handler, **self.SMTP_kwargs)
+
+
 def authenticator(server, session, envelope, mechanism, auth_data):
     ok = isinstance(auth_data, LoginPassword) and auth_data.login == USER and auth_data.password == PASSWORD
     return AuthResult(success=ok, handled=False, auth_data=auth_data)
@@ -36,6 +48,7 @@ def authenticator(server, session, envelope, mechanism, auth_data):
 if __name__ == "__main__":
     folder = pathlib.Path(sys.argv[1])
     folder.mkdir(parents=True, exist_ok=True)
-    Controller(Handler(folder), hostname="127.0.0.1", port=int(sys.argv[2]), authenticator=authenticator,
+    warnings.simplefilter("ignore")  # AUTH sans TLS : voulu, sur 127.0.0.1 seulement
+    AuthController(Handler(folder), hostname="127.0.0.1", port=int(sys.argv[2]), authenticator=authenticator,
                auth_required=True, auth_require_tls=False).start()
     threading.Event().wait()
