@@ -17,6 +17,7 @@ using CalreZo.Models;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using Renci.SshNet.Sftp;
+using FtpConfig = CalreZo.Models.FtpConfig;
 
 namespace CalreZo.Services;
 
@@ -195,7 +196,7 @@ public static class RemoteTransferService
     /// <summary>
     /// Empreinte SHA256 du certificat présenté.
     /// </summary>
-    private static string CertificateFingerprint(X509Certificate? certificate)
+    internal static string CertificateFingerprint(X509Certificate? certificate)
     {
         if (certificate is null)
         {
@@ -223,7 +224,7 @@ public static class RemoteTransferService
             new PasswordAuthenticationMethod(config.Username, config.Password),
             auth))
         {
-            Timeout = Timeout
+            OperationTimeout = Timeout
         };
 
         string? rejected = null;
@@ -699,7 +700,7 @@ public static class RemoteTransferService
                     full,
                     FtpRemoteExists.Overwrite,
                     createRemoteDir: false,
-                    cancellationToken: cancellationToken);
+                    token: cancellationToken);
                 if (status == FtpStatus.Failed)
                 {
                     throw new FtpCommandException("550", Loc.F("Remote_UploadRefused", full));
@@ -714,7 +715,7 @@ public static class RemoteTransferService
                 {
                     throw new FileNotFoundException(path);
                 }
-                if (await _client.DownloadFile(localFile, full, FtpLocalExists.Overwrite, FtpVerify.None, cancellationToken: cancellationToken) == FtpStatus.Failed)
+                if (await _client.DownloadFile(localFile, full, FtpLocalExists.Overwrite, FtpVerify.None, token: cancellationToken) == FtpStatus.Failed)
                 {
                     throw new FileNotFoundException(path);
                 }
