@@ -4,16 +4,27 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-# --- Serveurs distants de test (issue 8) : mêmes identifiants et ports que tests/CalreZo.Tests/RemoteTests.cs
+listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+
+# Paquets des serveurs de test (apt-get update une seule fois, et seulement s'il manque quelque chose)
+if ! /usr/bin/python3 -c "import aiosmtpd, pyftpdlib, OpenSSL" 2>/dev/null || ! [ -x /usr/sbin/sshd ] || ! [ -x /usr/sbin/apache2 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3-aiosmtpd python3-pyftpdlib python3-openssl openssh-server apache2 >/dev/null
+fi
+
+# Serveur SMTP des rapports par e-mail (aiosmtpd) : 127.0.0.1:2587, messages dans /tmp/calrezo-smtp/mail.
+if ! listening 2587; then
+  mkdir -p /tmp/calrezo-smtp
+  setsid /usr/bin/python3 tests/smtp_server.py /tmp/calrezo-smtp/mail 2587 \
+    >/tmp/calrezo-smtp/server.log 2>&1 </dev/null &
+  for _ in $(seq 50); do listening 2587 && break; sleep 0.2; done
+fi
+
+# Serveurs distants (FTP, FTPS, SFTP, S3, WebDAV) : mêmes identifiants et ports que tests/CalreZo.Tests/RemoteTests.cs
 USER_NAME=calrezo PASSWORD=calrezo-test S3_KEY=AKIACALREZOTEST12345 S3_SECRET=calrezo-secret
 FTP_PORT=2121 FTPS_PORT=2990 SFTP_PORT=2222 S3_PORT=9443 DAV_PORT=8443
 STATE=/tmp/calrezo-test-servers
-listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 
-if ! [ -x /usr/sbin/sshd ] || ! [ -x /usr/sbin/apache2 ] || ! /usr/bin/python3 -c "import pyftpdlib, OpenSSL" 2>/dev/null; then
-    apt-get update -qq
-    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3-pyftpdlib python3-openssl openssh-server apache2 >/dev/null
-fi
 MOTO_PY=
 for py in python3 "$HOME"/.pyenv/shims/python3 "$HOME"/.pyenv/versions/*/bin/python3; do
     if "$py" -c "import moto" 2>/dev/null; then MOTO_PY=$py; break; fi

@@ -1,38 +1,43 @@
-using System.Diagnostics;
-
-namespace CalreZo.Helpers;
-
-/// <summary>Limite de débit partagée par tous les envois en cours (réglage UploadLimitKbPerSecond).</summary>
-public sealed class RateLimiter
+namespace CalreZo.Helpers
 {
-    public static RateLimiter Upload { get; } = new();
-
-    /// <summary>0 : pas de limite.</summary>
-    public long BytesPerSecond { get; set; }
-
-    private readonly object _gate = new();
-    private readonly Stopwatch _clock = Stopwatch.StartNew();
-    private TimeSpan _nextFree;
-
-    /// <summary>Attend le temps que prennent <paramref name="bytes"/> octets à la limite réglée.</summary>
-    public Task WaitAsync(int bytes, CancellationToken cancellationToken)
+    /// <summary>
+    /// Limiteur de débit par seau à jetons, partagé par tous les envois (réglage
+    /// « Limite d'upload ») ; 0 octet par seconde = sans limite.
+    /// </summary>
+    public sealed class RateLimiter
     {
-        var rate = BytesPerSecond;
-        if (rate <= 0 || bytes <= 0)
+        public static RateLimiter Upload { get; } = new();
+
+        private readonly object _lock = new();
+        private double _tokens;
+        private DateTime _refilled = DateTime.UtcNow;
+
+        public long BytesPerSecond { get; set; }
+
+        /// <summary>Attend que <paramref name="bytes"/> octets puissent passer.</summary>
+        public async Task WaitAsync(int bytes, CancellationToken ct)
         {
-            return Task.CompletedTask;
-        }
-        TimeSpan delay;
-        lock (_gate)
-        {
-            var now = _clock.Elapsed;
-            if (_nextFree < now)
+            while (true)
             {
-                _nextFree = now;
+                TimeSpan delay;
+                lock (_lock)
+                {
+                    var rate = BytesPerSecond;
+                    if (rate <= 0)
+                        return;
+                    var now = DateTime.UtcNow;
+                    // Le seau contient au plus une seconde de débit.
+                    _tokens = Math.Min(rate, _tokens + (now - _refilled).TotalSeconds * rate);
+                    _refilled = now;
+                    if (_tokens >= Math.Min(bytes, rate))
+                    {
+                        _tokens -= bytes;
+                        return;
+                    }
+                    delay = TimeSpan.FromSeconds((Math.Min(bytes, rate) - _tokens) / rate);
+                }
+                await Task.Delay(delay, ct);
             }
-            delay = _nextFree - now;
-            _nextFree += TimeSpan.FromSeconds((double)bytes / rate);
         }
-        return delay > TimeSpan.Zero ? Task.Delay(delay, cancellationToken) : Task.CompletedTask;
     }
 }

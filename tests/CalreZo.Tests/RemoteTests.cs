@@ -70,6 +70,7 @@ public class RemoteTests
         Assert.False(first.Success);
         Assert.True(first.UntrustedIdentity, first.Message);
         Assert.StartsWith("SHA256:", first.PresentedFingerprint);
+        Assert.Contains(first.PresentedFingerprint!, first.Message);
 
         config.TrustedFingerprint = first.PresentedFingerprint;
         var second = await RemoteTransferService.TestAsync(config);
