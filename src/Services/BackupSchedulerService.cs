@@ -320,6 +320,8 @@ namespace CalreZo.Services
                         started = true;
                     }
 
+                    // Copie de l'indice : un rapport en retard (Progress poste sur le contexte) garde sa destination.
+                    var position = index;
                     var progress = new Progress<BackupProgress>(p =>
                     {
                         // L'agrégation reste bornée à cent pour cent quel que soit le nombre de destinations
@@ -328,7 +330,7 @@ namespace CalreZo.Services
                             TaskId = task.Id,
                             Progress = new BackupProgress
                             {
-                                Percentage = (index * 100 + p.Percentage) / destinations.Count,
+                                Percentage = (position * 100 + p.Percentage) / destinations.Count,
                                 Status = prefix + p.Status
                             }
                         });

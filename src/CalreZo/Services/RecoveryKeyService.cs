@@ -190,7 +190,7 @@ public static class RecoveryKeyService
         {
             if (destination.RecoveryKeyDeposited == marker && await storage.FileExistsAsync(FileName, cancellationToken))
                 return;
-            await storage.UploadAsync(StashPath(task.Id), FileName, cancellationToken);
+            await storage.UploadAsync(() => File.OpenRead(StashPath(task.Id)), FileName, cancellationToken);
             destination.RecoveryKeyDeposited = marker;
             Logger.Info($"[Recuperation] Fichier envoye sur '{storage.Description}' pour '{task.Name}'.");
         }
