@@ -32,7 +32,7 @@ namespace CalreZo.Services
     public class BackupService
     {
         public const string VersionsFolder = "CalreZo-Versions";
-        private const string MetadataFile = ".backup-metadata.json";
+        internal const string MetadataFile = ".backup-metadata.json";
         private const string VersionStampFormat = "yyyy-MM-dd_HH-mm-ss";
         private const string ArchiveStampFormat = "yyyyMMdd_HHmmss";
         private const string FullKind = "complet";
@@ -57,7 +57,7 @@ namespace CalreZo.Services
         /// <summary>Une archive de la tâche : Stamp AAAAMMJJ_HHmmss, Kind null ou « complet » pour une complète.</summary>
         public sealed record ArchiveInfo(string Path, string Stamp, string? Kind);
 
-        private sealed record SourceFile(string Relative, FileInfo Info);
+        internal sealed record SourceFile(string Relative, FileInfo Info);
 
         public async Task<BackupResult> PerformBackupAsync(BackupTask task, string destinationRoot, CancellationToken cancellationToken)
         {
@@ -280,7 +280,7 @@ namespace CalreZo.Services
             return sink.Finish();
         }
 
-        private static FileStream OpenSource(FileInfo file) => new(file.FullName, FileMode.Open, FileAccess.Read,
+        internal static FileStream OpenSource(FileInfo file) => new(file.FullName, FileMode.Open, FileAccess.Read,
             FileShare.ReadWrite | FileShare.Delete, 81920, FileOptions.Asynchronous | FileOptions.SequentialScan);
 
         private static void MoveTo(string path, string target)
@@ -445,7 +445,7 @@ namespace CalreZo.Services
         /// Ne garde que les catalogues dont le contenu est encore là : ceux des archives conservées, ou,
         /// en copie simple, ceux que les versions conservées permettent de reconstituer.
         /// </summary>
-        private static void PruneCatalogs(BackupTask task, string destinationRoot)
+        internal static void PruneCatalogs(BackupTask task, string destinationRoot)
         {
             if (task.CompressionEnabled)
             {
@@ -476,7 +476,7 @@ namespace CalreZo.Services
         // Sources
         // ------------------------------------------------------------------
 
-        private static List<SourceFile> Scan(List<(string SourcePath, string FolderName)> roots, ExclusionFilter filter,
+        internal static List<SourceFile> Scan(List<(string SourcePath, string FolderName)> roots, ExclusionFilter filter,
             BackupResult result, List<string> unreadable, CancellationToken ct)
         {
             var files = new List<SourceFile>();
@@ -517,7 +517,7 @@ namespace CalreZo.Services
             return files;
         }
 
-        private static void FileFailed(BackupResult result, string relative, Exception ex)
+        internal static void FileFailed(BackupResult result, string relative, Exception ex)
         {
             Logger.Warning($"[Sauvegarde] {relative} non copie : {ex.Message}");
             lock (result)
@@ -527,7 +527,7 @@ namespace CalreZo.Services
             }
         }
 
-        private static bool SameTime(DateTime a, DateTime b) => Math.Abs((a - b).TotalSeconds) < 2.1;
+        internal static bool SameTime(DateTime a, DateTime b) => Math.Abs((a - b).TotalSeconds) < 2.1;
 
         private void Report(int percentage, string status, bool force = false)
         {

@@ -108,4 +108,84 @@ public class RemoteTests
         await storage.DeleteDirectoryAsync("a", ct);
         Assert.False(await storage.FileExistsAsync(name, ct));
     }
+
+    public static IEnumerable<object[]> Sauvegardes() =>
+        from protocol in new[] { "ftp", "sftp", "s3", "webdav" }
+        from secured in new[] { false, true }
+        select new object[] { protocol, secured };
+
+    /// <summary>Copie simple en clair, ou archives chiffrées : deux passages, puis relecture de chaque instant comme en local.</summary>
+    [Theory]
+    [MemberData(nameof(Sauvegardes))]
+    public async Task Sauvegarde_DeuxPassages_MemeDispositionQuEnLocal(string protocol, bool secured)
+    {
+        var task = BackupEngineTests.NewTask("incremental", zip: secured, encrypted: secured);
+        var destination = new BackupDestination { Type = "ftp", Ftp = await RemoteServers.TrustedAsync(protocol) };
+        Task<BackupResult> Run() => new RemoteBackupService().PerformBackupAsync(task, destination,
+            ct => RemoteTransferService.OpenStorageAsync(destination.Ftp, ct), CancellationToken.None);
+
+        var first = await Run();
+        Assert.True(first.Status == BackupStatus.Success, string.Join("\n", first.Errors));
+        Assert.Equal(BackupService.ArchiveBaseName(task.Name), destination.RemoteFolder);
+
+        var a = Path.Combine(task.SourceFolders[0], "a.txt");
+        BackupEngineTests.Write(a, "a v2");
+        File.Delete(Path.Combine(task.SourceFolders[1], "c.txt"));
+        await Task.Delay(1100); // un catalogue par seconde
+        var second = await Run();
+        Assert.True(second.Status == BackupStatus.Success, string.Join("\n", second.Errors));
+        Assert.Equal(1, second.ProcessedFiles);
+
+        using var storage = await RemoteBackupService.OpenTaskStorageAsync(task, destination, CancellationToken.None);
+        var catalogs = await RemoteBackupService.ListCatalogsAsync(storage, CancellationToken.None);
+        Assert.Equal(2, catalogs.Count);
+        Assert.True(catalogs[0].Date > catalogs[1].Date);
+        var now = await RemoteBackupService.DownloadCatalogAsync(storage, catalogs[0], task.EncryptionPassword, CancellationToken.None);
+        var then = await RemoteBackupService.DownloadCatalogAsync(storage, catalogs[1], task.EncryptionPassword, CancellationToken.None);
+        Assert.Equal(secured, now.Encrypted);
+        Assert.DoesNotContain(now.Files, f => f.Path.EndsWith("c.txt"));
+
+        // Le dossier de la tâche rapatrié se relit avec les règles de la sauvegarde locale.
+        var local = await DownloadAllAsync(storage);
+        Assert.Empty(Directory.EnumerateFiles(local, "*.calrezo-tmp", SearchOption.AllDirectories));
+        var aPath = Path.Combine("A", "a.txt");
+        Assert.Equal("a v2", await BackupEngineTests.ReadBackAsync(local, now, aPath, task.EncryptionPassword));
+        Assert.Equal("a v1", await BackupEngineTests.ReadBackAsync(local, then, aPath, task.EncryptionPassword));
+        Assert.Equal("c v1", await BackupEngineTests.ReadBackAsync(local, then, Path.Combine("B", "c.txt"), task.EncryptionPassword));
+    }
+
+    [Fact]
+    public async Task Sauvegarde_MotDePasseRefuse_ErreurClaireSansRienEcrire()
+    {
+        var task = BackupEngineTests.NewTask("full", zip: false, encrypted: false);
+        var destination = new BackupDestination { Type = "ftp", Ftp = RemoteServers.Config("ftp") };
+        destination.Ftp.Password = "mauvais";
+        var result = await new RemoteBackupService().PerformBackupAsync(task, destination,
+            ct => RemoteTransferService.OpenStorageAsync(destination.Ftp, ct), CancellationToken.None);
+        Assert.Equal(BackupStatus.Error, result.Status);
+        Assert.Equal(Loc.T("Remote_FtpAuthFailed"), Assert.Single(result.Errors));
+    }
+
+    /// <summary>Tout le dossier de la tâche, téléchargé dans un dossier local.</summary>
+    private static async Task<string> DownloadAllAsync(IBackupStorage storage)
+    {
+        var local = TestEnvironment.NewFolder("rapatrie");
+        async Task Walk(string directory)
+        {
+            foreach (var item in await storage.ListAsync(directory, CancellationToken.None))
+            {
+                var path = StoragePath.Combine(directory, item.Name);
+                if (item.IsDirectory)
+                {
+                    await Walk(path);
+                    continue;
+                }
+                var target = Path.Combine(local, path);
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                await storage.DownloadAsync(path, target, CancellationToken.None);
+            }
+        }
+        await Walk(string.Empty);
+        return local;
+    }
 }
