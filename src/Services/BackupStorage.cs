@@ -89,12 +89,25 @@ internal sealed class TlsTrust
         };
     }
 
-    /// <summary>Une connexion échouée sur un certificat refusé devient la question posée par l'éditeur.</summary>
-    public void ThrowIfRejected()
+    /// <summary>
+    /// Première requête d'un stockage qui s'ouvre ; en cas d'échec le stockage est fermé, et un certificat refusé devient
+    /// la question posée par l'éditeur.
+    /// </summary>
+    public async Task<IBackupStorage> ConnectAsync(IBackupStorage storage, Func<Task> check)
     {
-        if (_rejected is not null)
+        try
         {
-            throw new UntrustedServerException(Loc.F("Remote_UntrustedCertificate", _rejected), _rejected);
+            await check();
+            return storage;
+        }
+        catch
+        {
+            storage.Dispose();
+            if (_rejected is not null)
+            {
+                throw new UntrustedServerException(Loc.F("Remote_UntrustedCertificate", _rejected), _rejected);
+            }
+            throw;
         }
     }
 

@@ -55,17 +55,8 @@ public sealed class S3Storage : IBackupStorage
     public static async Task<IBackupStorage> OpenAsync(FtpConfig config, CancellationToken cancellationToken)
     {
         var storage = new S3Storage(config);
-        try
-        {
-            await storage._client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = storage._bucket, MaxKeys = 1 }, cancellationToken);
-            return storage;
-        }
-        catch
-        {
-            storage.Dispose();
-            storage._trust.ThrowIfRejected();
-            throw;
-        }
+        return await storage._trust.ConnectAsync(storage, () =>
+            storage._client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = storage._bucket, MaxKeys = 1 }, cancellationToken));
     }
 
     /// <summary>Erreur passagère (réseau, serveur surchargé) qui vaut une reconnexion.</summary>

@@ -53,7 +53,7 @@ public sealed class WebDavStorage : IBackupStorage
     public static async Task<IBackupStorage> OpenAsync(FtpConfig config, CancellationToken cancellationToken)
     {
         var storage = new WebDavStorage(config);
-        try
+        return await storage._trust.ConnectAsync(storage, async () =>
         {
             // L'adresse du serveur d'abord : elle existe, seuls les identifiants peuvent y être refusés.
             using (var response = await storage.PropfindAsync(storage._base, "0", cancellationToken))
@@ -61,14 +61,7 @@ public sealed class WebDavStorage : IBackupStorage
                 storage.Check(response, string.Empty);
             }
             await storage.EnsureDirectoryAsync(string.Empty, cancellationToken);
-            return storage;
-        }
-        catch
-        {
-            storage.Dispose();
-            storage._trust.ThrowIfRejected();
-            throw;
-        }
+        });
     }
 
     /// <summary>Erreur passagère (réseau, serveur surchargé) qui vaut une reconnexion.</summary>
