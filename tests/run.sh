@@ -26,7 +26,7 @@ FTP_PORT=2121 FTPS_PORT=2990 SFTP_PORT=2222 S3_PORT=9443 DAV_PORT=8443
 STATE=/tmp/calrezo-test-servers
 
 MOTO_PY=
-for py in python3 "$HOME"/.pyenv/shims/python3 "$HOME"/.pyenv/versions/*/bin/python3; do
+for py in python3 "${PYENV_ROOT:-${HOME:-/root}/.pyenv}"/versions/*/bin/python3; do
     if "$py" -c "import moto" 2>/dev/null; then MOTO_PY=$py; break; fi
 done
 [ -n "$MOTO_PY" ] || { echo "moto introuvable (serveur S3 de test)" >&2; exit 1; }
