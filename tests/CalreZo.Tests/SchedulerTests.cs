@@ -78,4 +78,28 @@ public class SchedulerTests
         Assert.Single(BackupService.ListTaskArchives(task.Destinations[0].Path, task.Name));
         Assert.NotEqual(default, manager.GetTask(task.Id)!.LastRun);
     }
+
+    [Fact]
+    public async Task Demarrage_LanceLesTachesDuDemarrage_SaufSauvegardeTropRecente()
+    {
+        var (manager, history, scheduler) = await ServicesAsync();
+        async Task<BackupTask> StartupTask(string name, DateTime lastRun)
+        {
+            var task = BackupEngineTests.NewTask("mirror", zip: false, encrypted: false);
+            task.Name = name;
+            task.RunAtStartup = true;
+            task.ScheduleType = "daily";
+            task.LastRun = lastRun;
+            task.Destinations.Add(new BackupDestination { Path = TestEnvironment.NewFolder("demarrage") });
+            return await manager.AddTaskAsync(task);
+        }
+        var old = await StartupTask("Ancienne", DateTime.Now.AddDays(-2));
+        var recent = await StartupTask("Récente", DateTime.Now.AddHours(-1));
+
+        await scheduler.RunStartupTasksAsync();
+
+        Assert.Single(history.History, h => h.TaskId == old.Id);
+        Assert.DoesNotContain(history.History, h => h.TaskId == recent.Id);
+        Assert.NotNull(manager.GetTask(old.Id)!.LastStartupRun);
+    }
 }
