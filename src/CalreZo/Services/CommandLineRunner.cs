@@ -145,13 +145,12 @@ public static class CommandLineRunner
         var scheduler = new BackupSchedulerService(manager, new BackupService(null), history);
         var email = new EmailReportService(AppSettingsService.Instance, history);
         var worst = CommandLine.ExitSuccess;
+        if (!request.Quiet)
+            scheduler.BackupProgress += (_, e) => Progress(e);
 
         foreach (var task in tasks)
         {
             ConsoleHost.WriteLine(Loc.F("Cli_BackupStarting", task.Name));
-
-            if (!request.Quiet)
-                scheduler.BackupProgress += (_, e) => Progress(e);
 
             var result = await scheduler.ExecuteTaskAsync(task, CancellationToken.None, BackupTrigger.Manual, null, null, false);
 
