@@ -87,8 +87,9 @@ namespace CalreZo.Services
 
                 var previous = await ReadLatestCatalogAsync(destinationRoot, task.EncryptionPassword, cancellationToken);
 
-                // Garde anti-rançongiciel (sources comparées au dernier catalogue), sauf SkipRansomwareCheck :
-                // posée par l'issue 5 (RansomwareGuard), ici, avant le premier octet copié.
+                // Garde anti-rançongiciel (sources comparées au dernier catalogue), avant le premier octet copié.
+                if (!SkipRansomwareCheck)
+                    await RansomwareGuard.CheckBeforeBackupAsync(files, unreadable, previous, ConfirmSuspicious, result, cancellationToken);
 
                 var key = task.EncryptionEnabled
                     ? EncryptionHelper.DeriveKey(task.EncryptionPassword, RandomNumberGenerator.GetBytes(16))

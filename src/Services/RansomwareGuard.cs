@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace CalreZo.Services
 {
     /// <summary>
@@ -39,6 +37,153 @@ namespace CalreZo.Services
                 [".flac"] = new[] { (0, "fLaC"u8.ToArray()) },
                 [".exe"] = new[] { (0, "MZ"u8.ToArray()) }, [".dll"] = new[] { (0, "MZ"u8.ToArray()) },
             };
+
+        // Extensions ajoutées par les rançongiciels connus (sans « .enc », celle des copies chiffrées de CalreZo).
+        private static readonly HashSet<string> RansomExtensions = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ".locked", ".lock", ".encrypted", ".encrypt", ".crypt", ".crypted", ".crypto", ".cry", ".cryp1", ".crinf",
+            ".wncry", ".wnry", ".wcry", ".locky", ".zepto", ".odin", ".thor", ".aesir", ".cerber", ".cerber3",
+            ".lockbit", ".ryk", ".ryuk", ".conti", ".phobos", ".dharma", ".wallet", ".arena", ".djvu", ".makop",
+            ".hive", ".akira", ".blackcat", ".babyk", ".clop", ".petya", ".sage", ".globe", ".purge", ".xtbl",
+            ".ecc", ".ezz", ".exx", ".vvv", ".micro", ".ttt", ".zzz", ".xyz", ".aaa", ".abc", ".kraken", ".pays"
+        };
+
+        // Morceaux de noms des messages de rançon déposés dans chaque dossier chiffré.
+        private static readonly string[] RansomNoteNames =
+        {
+            "decrypt", "decipher", "ransom", "how_to_recover", "how_to_restore", "how_to_back_files",
+            "recover_files", "restore_files", "restore_my_files", "please_read_me", "_readme"
+        };
+        private static readonly string[] NoteExtensions = { ".txt", ".html", ".htm", ".hta", ".rtf", ".url" };
+
+        // Seuils : en dessous, une série d'éditions ordinaires ; au-dessus, la marque d'un chiffrement.
+        private const int MinFiles = 5;            // fichiers touchés avant qu'un signe compte
+        private const int MaxSamples = 40;         // fichiers modifiés dont on lit le début
+        private const int SampleBytes = 64 * 1024;
+        private const int MinSampleBytes = 1024;   // en dessous, l'entropie ne veut rien dire
+        private const double MaxEntropy = 7.5;     // bits par octet : au-delà, contenu chiffré (ou compressé)
+
+        /// <summary>
+        /// Contrôle d'avant sauvegarde, commun aux moteurs : compare les sources au dernier catalogue.
+        /// Suspect, l'utilisateur est consulté ; s'il accepte, le rapport est joint au résultat et la
+        /// sauvegarde continue ; sinon (ou sans question possible) rien n'est copié : l'exception
+        /// levée fait échouer la sauvegarde, rapport joint.
+        /// </summary>
+        internal static async Task CheckBeforeBackupAsync(List<BackupService.SourceFile> files, List<string> unreadableFolders,
+            BackupCatalog? previous, Func<SuspicionReport, Task<bool>>? confirm, BackupResult result, CancellationToken ct)
+        {
+            // Première sauvegarde (ou catalogue illisible) : aucune bonne copie à protéger.
+            if (previous == null) return;
+            var before = previous.Files
+                .Where(e => !e.Failed && previous.Roots.TryGetValue(e.Path.Split(Path.DirectorySeparatorChar)[0], out var root)
+                            && Directory.Exists(root)
+                            && !unreadableFolders.Any(u => e.Path.StartsWith(u + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+                .Select(e => new GuardFile(e.Path, previous.OriginalPath(e.Path) ?? "", e.Size, e.Modified)).ToList();
+            var now = files.Select(f => new GuardFile(f.Relative, f.Info.FullName, f.Info.Length, f.Info.LastWriteTime)).ToList();
+
+            var report = await Task.Run(() => Analyze(before, now, ct), ct);
+            if (!report.IsSuspicious) return;
+
+            Logger.Warning($"[Protection] {result.TaskName} : {string.Join(" ; ", report.Reasons)}");
+            result.Suspicion = report;
+            if (confirm == null || !await confirm(report))
+                throw new InvalidOperationException(Loc.F("Guard_Stopped", report.Summary));
+            Logger.Info($"[Protection] {result.TaskName} : activite confirmee comme normale, la sauvegarde continue.");
+        }
+
+        /// <summary>Compare deux états des sources et dit si le second ressemble à l'œuvre d'un rançongiciel.</summary>
+        private static SuspicionReport Analyze(List<GuardFile> previous, List<GuardFile> current, CancellationToken ct)
+        {
+            var report = new SuspicionReport { PreviousFiles = previous.Count, CurrentFiles = current.Count };
+            var old = previous.GroupBy(f => f.RelativePath, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(current.Select(f => f.RelativePath), StringComparer.OrdinalIgnoreCase);
+            var deleted = new HashSet<string>(old.Keys.Where(p => !seen.Contains(p)), StringComparer.OrdinalIgnoreCase);
+            var touched = new List<GuardFile>();   // modifiés ou renommés : leur contenu est à examiner
+            var extensions = new List<string>();
+            var renamed = new List<string>();
+            var notes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+            foreach (var file in current)
+            {
+                if (old.TryGetValue(file.RelativePath, out var was))
+                {
+                    if (was.Size == file.Size && BackupService.SameTime(was.Modified, file.Modified)) continue;
+                    report.ChangedFiles++;
+                    touched.Add(file);
+                }
+                else
+                {
+                    // Nouveau : un fichier supprimé dont le nom reçoit une extension de plus (« a.docx.xyz ») a été renommé.
+                    var name = Path.GetFileName(file.RelativePath).ToLowerInvariant();
+                    if (RansomNoteNames.Any(name.Contains) && NoteExtensions.Contains(Path.GetExtension(name)))
+                        notes.Add(Path.GetDirectoryName(file.RelativePath) ?? "");
+                    for (var dot = file.RelativePath.LastIndexOf('.'); dot > file.RelativePath.Length - name.Length; dot = file.RelativePath.LastIndexOf('.', dot - 1))
+                    {
+                        if (!deleted.Remove(file.RelativePath[..dot])) continue;
+                        renamed.Add(file.RelativePath);
+                        touched.Add(file);
+                        break;
+                    }
+                }
+                if (RansomExtensions.Contains(Path.GetExtension(file.RelativePath))) extensions.Add(file.RelativePath);
+            }
+            report.DeletedFiles = deleted.Count;
+            report.RenamedFiles = renamed.Count;
+            report.KnownExtensionFiles = extensions.Count;
+            report.RansomNoteFolders = notes.Count;
+
+            // Échantillon réparti sur les fichiers touchés : en-tête qui ne correspond plus au type, ou contenu au hasard.
+            var unreadable = new List<string>();
+            var step = Math.Max(1, touched.Count / MaxSamples);
+            for (var i = 0; i < touched.Count && report.SampledFiles < MaxSamples; i += step)
+            {
+                ct.ThrowIfCancellationRequested();
+                if (LooksEncrypted(touched[i].SourcePath) is not bool encrypted) continue;
+                report.SampledFiles++;
+                if (encrypted) unreadable.Add(touched[i].RelativePath);
+            }
+            report.UnreadableFiles = unreadable.Count;
+
+            if (unreadable.Count >= MinFiles && unreadable.Count * 2 >= report.SampledFiles)
+                report.Reasons.Add(Loc.F("Guard_ReasonUnreadable", unreadable.Count, report.SampledFiles));
+            if (extensions.Count >= MinFiles)
+                report.Reasons.Add(Loc.F("Guard_ReasonExtensions", extensions.Count, string.Join(", ",
+                    extensions.Select(Path.GetExtension).Distinct(StringComparer.OrdinalIgnoreCase).Take(3))));
+            if (notes.Count > 0)
+                report.Reasons.Add(Loc.F("Guard_ReasonRansomNotes", notes.Count));
+            if (renamed.Count >= MinFiles && renamed.Count * 4 >= previous.Count)
+                report.Reasons.Add(Loc.F("Guard_ReasonRenamed", renamed.Count));
+            report.IsSuspicious = report.Reasons.Count > 0;
+            if (!report.IsSuspicious) return report;
+
+            report.Reasons.Add(Loc.F("Guard_ReasonChanges", report.ChangedFiles, report.DeletedFiles, report.PreviousFiles));
+            report.Examples.AddRange(unreadable.Concat(extensions).Concat(renamed).Distinct(StringComparer.OrdinalIgnoreCase).Take(10));
+            return report;
+        }
+
+        /// <summary>
+        /// Contenu chiffré ? D'après l'en-tête pour les types connus, sinon d'après l'entropie du début
+        /// du fichier ; null si on ne peut pas le dire (fichier trop court ou illisible).
+        /// </summary>
+        private static bool? LooksEncrypted(string path)
+        {
+            if (CheckHeader(path) is bool matches) return !matches;
+            var buffer = new byte[SampleBytes];
+            int read;
+            try
+            {
+                using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                read = stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+            if (read < MinSampleBytes) return null;
+
+            var counts = new int[256];
+            foreach (var b in buffer.AsSpan(0, read)) counts[b]++;
+            var entropy = counts.Where(c => c > 0).Sum(c => -(double)c / read * Math.Log2((double)c / read));
+            return entropy >= MaxEntropy;
+        }
 
         /// <summary>
         /// VRAI si l'en-tête du fichier correspond à son extension, FAUX s'il ne

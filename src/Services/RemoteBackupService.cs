@@ -222,7 +222,11 @@ public class RemoteBackupService
             Logger.Warning($"[Distant] Catalogue precedent illisible : {ex.Message}");
         }
 
-        // Garde anti-rançongiciel : celle du moteur local, quand elle y sera posée.
+        // Garde anti-rançongiciel : celle du moteur local.
+        if (!SkipRansomwareCheck)
+        {
+            await RansomwareGuard.CheckBeforeBackupAsync(files, unreadable, previous, ConfirmSuspicious, result, ct);
+        }
         var key = task.EncryptionEnabled ? EncryptionHelper.DeriveKey(task.EncryptionPassword, RandomNumberGenerator.GetBytes(16)) : null;
         var suffix = key != null ? ".enc" : string.Empty;
         var catalog = new BackupCatalog

@@ -6,7 +6,7 @@ namespace CalreZo.Tests;
 
 public class SchedulerTests
 {
-    private static async Task<(BackupTaskManager, BackupHistoryService, BackupSchedulerService)> ServicesAsync()
+    internal static async Task<(BackupTaskManager, BackupHistoryService, BackupSchedulerService)> ServicesAsync()
     {
         TaskStoreTests.ResetTasks();
         var manager = new BackupTaskManager();
