@@ -113,6 +113,38 @@ public class BackgroundServicesTests
     }
 
     [Fact]
+    public async Task DisqueBranche_LePlanificateurLanceLesTachesDeCeDisque()
+    {
+        TaskStoreTests.ResetTasks();
+        var manager = new BackupTaskManager();
+        using var scheduler = new BackupSchedulerService(manager, new BackupService(), new BackupHistoryService());
+        var plugged = new VolumeInfo { VolumeGuidPath = @"\\?\Volume{calrezo-test}\", Label = "USB", Root = TestEnvironment.NewFolder("disque") };
+        async Task<BackupTask> Add(string name, bool runOnConnect, string guid) => await manager.AddTaskAsync(new BackupTask
+        {
+            Name = name, IsActive = true, SourceFolders = { TestEnvironment.NewFolder("source") },
+            Destinations = { new BackupDestination { Disks = { new DestinationDisk { VolumeGuidPath = guid } }, RunOnDiskConnect = runOnConnect } }
+        });
+        var onPlug = await Add("Au branchement", true, plugged.VolumeGuidPath);
+        await Add("Sans lancement", false, plugged.VolumeGuidPath);
+        await Add("Autre disque", true, @"\\?\Volume{autre}\");
+        var launched = new List<string>();
+        var results = new List<BackupResult>();
+        scheduler.Notify = (_, message) => launched.Add(message);
+        scheduler.BackupCompleted += (_, e) => results.Add(e.Result);
+        var args = new DisksCheckedEventArgs { Connected = [plugged], Arrived = [plugged] };
+
+        await scheduler.HandleDisksAsync(args); // planificateur arrêté : rien
+        Assert.Empty(launched);
+
+        scheduler.Start();
+        await scheduler.HandleDisksAsync(args);
+        Assert.Equal(new[] { Loc.F("Engine_DiskBackupStarted", Loc.Quote(onPlug.Name), Loc.T("Engine_ReasonPlugged")) }, launched);
+        // Le moteur relit les volumes de Windows : ici (Linux, sans identifiant de volume) le disque
+        // n'y est pas, et l'exécution se termine en « disque absent » plutôt qu'en erreur de copie.
+        Assert.True(Assert.Single(results).DiskNotConnected);
+    }
+
+    [Fact]
     public void SanteDuDisque_AvisDuMicrologicielEtSeuils()
     {
         DiskHealthState State(ushort? health, string? win32, int? temperature = null, int? wear = null, long? errors = null) =>
