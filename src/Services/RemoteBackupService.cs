@@ -73,6 +73,8 @@ public class RemoteBackupService
             if (result.Status != BackupStatus.Error)
             {
                 await SyncAsync(staging, staged, cancellationToken);
+                // Comme pour un dossier local : le fichier de récupération à la racine, sans faire échouer la sauvegarde.
+                await Remote(s => RecoveryKeyService.DepositRemoteAsync(task, destination, s, cancellationToken), cancellationToken);
                 Report(100, Loc.T("Engine_Done"));
             }
         }

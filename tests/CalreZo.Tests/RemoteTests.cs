@@ -121,6 +121,7 @@ public class RemoteTests
     {
         var task = BackupEngineTests.NewTask("incremental", zip: secured, encrypted: secured);
         var destination = new BackupDestination { Type = "ftp", Ftp = await RemoteServers.TrustedAsync(protocol) };
+        var recoveryKey = secured ? await RecoveryKeyService.CreateAsync(task, task.EncryptionPassword) : null;
         Task<BackupResult> Run() => new RemoteBackupService().PerformBackupAsync(task, destination,
             ct => RemoteTransferService.OpenStorageAsync(destination.Ftp, ct), CancellationToken.None);
 
@@ -152,6 +153,11 @@ public class RemoteTests
         Assert.Equal("a v2", await BackupEngineTests.ReadBackAsync(local, now, aPath, task.EncryptionPassword));
         Assert.Equal("a v1", await BackupEngineTests.ReadBackAsync(local, then, aPath, task.EncryptionPassword));
         Assert.Equal("c v1", await BackupEngineTests.ReadBackAsync(local, then, Path.Combine("B", "c.txt"), task.EncryptionPassword));
+
+        // Tâche chiffrée : son fichier de récupération est déposé à la racine et rend le mot de passe.
+        var deposited = RecoveryKeyService.Read(Path.Combine(local, RecoveryKeyService.FileName));
+        if (secured) Assert.Equal(task.EncryptionPassword, RecoveryKeyService.Unwrap(deposited, recoveryKey!));
+        else Assert.Null(deposited);
     }
 
     [Fact]
