@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using MahApps.Metro.IconPacks;
+using CalreZo.Helpers;
 using CalreZo.Models;
 using CalreZo.Services;
 
