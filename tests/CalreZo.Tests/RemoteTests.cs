@@ -109,6 +109,23 @@ public class RemoteTests
         Assert.False(await storage.FileExistsAsync(name, ct));
     }
 
+    [Fact]
+    public void Fournisseurs_AdresseColleeReconnueEtRecomposee()
+    {
+        var r2 = StorageProviders.Detect("https://0123abcd.r2.cloudflarestorage.com/");
+        Assert.Equal(("r2", "0123abcd", "auto"), (r2!.Value.Provider.Key, r2.Value.Token, r2.Value.Provider.RegionFor(r2.Value.Token)));
+        var aws = StorageProviders.Detect(StorageProviders.ByKey("aws").Endpoint("EU-WEST-3"));
+        Assert.Equal(("aws", "eu-west-3"), (aws!.Value.Provider.Key, aws.Value.Token));
+        Assert.Null(StorageProviders.Detect("http://127.0.0.1:9000"));
+        Assert.True(StorageProviders.ByKey("inconnu").IsManual);
+
+        var url = WebDavProviders.ByKey("nextcloud").Url("https://cloud.exemple.fr/", "jean dupont");
+        Assert.Equal("https://cloud.exemple.fr/remote.php/dav/files/jean%20dupont/", url);
+        Assert.Equal("nextcloud", WebDavProviders.Detect(url)?.Key);
+        Assert.Equal("cloud.exemple.fr", WebDavProviders.ServerOf(new FtpConfig { Protocol = "webdav", ProviderKey = "nextcloud", Host = url }));
+        Assert.Null(WebDavProviders.Detect("https://nas.local:5006/"));
+    }
+
     public static IEnumerable<object[]> Sauvegardes() =>
         from protocol in new[] { "ftp", "sftp", "s3", "webdav" }
         from secured in new[] { false, true }
