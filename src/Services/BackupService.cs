@@ -175,6 +175,9 @@ namespace CalreZo.Services
                         try
                         {
                             entry.Hash = await CopyFileAsync(file.Info, temp, key, ct);
+                            // « Vérifier la sauvegarde » : la copie est relue avant de remplacer l'ancienne.
+                            if (task.VerifyAfterBackup && !string.Equals(entry.Hash, await CopyHashAsync(temp, key == null ? null : task.EncryptionPassword, ct), StringComparison.OrdinalIgnoreCase))
+                                throw new IOException(Loc.T("Engine_CopyMismatch"));
                             if (existing.Exists && keepVersions && !unchanged)
                                 MoveTo(target, Path.Combine(versionRoot, file.Relative) + suffix);
                             File.Move(temp, target, true);
@@ -251,6 +254,35 @@ namespace CalreZo.Services
         }
 
         /// <summary>Copie (ou chiffre) un fichier source ; renvoie l'empreinte de son contenu.</summary>
+        private static async Task<string> CopyHashAsync(string copy, string? password, CancellationToken ct)
+        {
+            if (password != null) return await EncryptionHelper.DecryptToHashAsync(copy, password, ct);
+            await using var stream = File.OpenRead(copy);
+            return await FileHash.ComputeAsync(stream, ct);
+        }
+
+        /// <summary>Relit chaque fichier écrit dans l'archive : une entrée différente compte comme non sauvegardée.</summary>
+        private static void VerifyArchive(string zipPath, IEnumerable<CatalogEntry> entries, BackupResult result)
+        {
+            using var zip = ZipFile.OpenRead(zipPath);
+            foreach (var entry in entries)
+            {
+                try
+                {
+                    using var stream = zip.GetEntry(entry.Path.Replace(Path.DirectorySeparatorChar, '/'))!.Open();
+                    using var sink = new HashSinkStream();
+                    stream.CopyTo(sink);
+                    if (!string.Equals(sink.Finish(), entry.Hash, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException(Loc.T("Engine_CopyMismatch"));
+                }
+                catch (Exception ex) when (ex is IOException or InvalidDataException)
+                {
+                    entry.Failed = true;
+                    FileFailed(result, entry.Path, ex);
+                }
+            }
+        }
+
         private static async Task<string> CopyFileAsync(FileInfo source, string target, DerivedKey? key, CancellationToken ct)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
@@ -384,6 +416,9 @@ namespace CalreZo.Services
                         catalog.Files.Add(entry);
                     }
                 }
+
+                if (task.VerifyAfterBackup)
+                    VerifyArchive(zipPath, catalog.Files.Where(f => f.Archive == finalName), result);
 
                 // Rien de neuf depuis la dernière sauvegarde : pas d'archive vide, le catalogue suffit.
                 if (written == 0 && kind != FullKind)

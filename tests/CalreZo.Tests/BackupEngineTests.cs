@@ -28,7 +28,8 @@ public class BackupEngineTests
             EncryptionEnabled = encrypted,
             EncryptionPassword = encrypted ? Password : "",
             ExclusionPatterns = new List<string> { "*.tmp" },
-            VersionsToKeep = versions
+            VersionsToKeep = versions,
+            VerifyAfterBackup = true
         };
     }
 
