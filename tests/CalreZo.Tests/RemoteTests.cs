@@ -109,6 +109,23 @@ public class RemoteTests
         Assert.False(await storage.FileExistsAsync(name, ct));
     }
 
+    [Fact]
+    public void Fournisseurs_AdresseColleeReconnueEtRecomposee()
+    {
+        var r2 = StorageProviders.Detect("https://0123abcd.r2.cloudflarestorage.com/");
+        Assert.Equal(("r2", "0123abcd", "auto"), (r2!.Value.Provider.Key, r2.Value.Token, r2.Value.Provider.RegionFor(r2.Value.Token)));
+        var aws = StorageProviders.Detect(StorageProviders.ByKey("aws").Endpoint("EU-WEST-3"));
+        Assert.Equal(("aws", "eu-west-3"), (aws!.Value.Provider.Key, aws.Value.Token));
+        Assert.Null(StorageProviders.Detect("http://127.0.0.1:9000"));
+        Assert.True(StorageProviders.ByKey("inconnu").IsManual);
+
+        var url = WebDavProviders.ByKey("nextcloud").Url("https://cloud.exemple.fr/", "jean dupont");
+        Assert.Equal("https://cloud.exemple.fr/remote.php/dav/files/jean%20dupont/", url);
+        Assert.Equal("nextcloud", WebDavProviders.Detect(url)?.Key);
+        Assert.Equal("cloud.exemple.fr", WebDavProviders.ServerOf(new FtpConfig { Protocol = "webdav", ProviderKey = "nextcloud", Host = url }));
+        Assert.Null(WebDavProviders.Detect("https://nas.local:5006/"));
+    }
+
     public static IEnumerable<object[]> Sauvegardes() =>
         from protocol in new[] { "ftp", "sftp", "s3", "webdav" }
         from secured in new[] { false, true }
@@ -121,6 +138,7 @@ public class RemoteTests
     {
         var task = BackupEngineTests.NewTask("incremental", zip: secured, encrypted: secured);
         var destination = new BackupDestination { Type = "ftp", Ftp = await RemoteServers.TrustedAsync(protocol) };
+        var recoveryKey = secured ? await RecoveryKeyService.CreateAsync(task, task.EncryptionPassword) : null;
         Task<BackupResult> Run() => new RemoteBackupService().PerformBackupAsync(task, destination,
             ct => RemoteTransferService.OpenStorageAsync(destination.Ftp, ct), CancellationToken.None);
 
@@ -152,6 +170,11 @@ public class RemoteTests
         Assert.Equal("a v2", await BackupEngineTests.ReadBackAsync(local, now, aPath, task.EncryptionPassword));
         Assert.Equal("a v1", await BackupEngineTests.ReadBackAsync(local, then, aPath, task.EncryptionPassword));
         Assert.Equal("c v1", await BackupEngineTests.ReadBackAsync(local, then, Path.Combine("B", "c.txt"), task.EncryptionPassword));
+
+        // Tâche chiffrée : son fichier de récupération est déposé à la racine et rend le mot de passe.
+        var deposited = RecoveryKeyService.Read(Path.Combine(local, RecoveryKeyService.FileName));
+        if (secured) Assert.Equal(task.EncryptionPassword, RecoveryKeyService.Unwrap(deposited, recoveryKey!));
+        else Assert.Null(deposited);
     }
 
     [Fact]
