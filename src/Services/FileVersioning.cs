@@ -1,5 +1,8 @@
 namespace CalreZo.Services
 {
+    /// <summary>D'ou viennent les fichiers d'un point : un catalogue, une chaine d'archives, la copie courante.</summary>
+    public enum TimelineSource { Catalog, Archive, CurrentCopy }
+
     /// <summary>
     /// Une sauvegarde dans la chronologie d'une tache : « l'etat de mes fichiers au jour X ».
     ///
@@ -16,7 +19,7 @@ namespace CalreZo.Services
         public DateTime Date { get; init; }
 
         /// <summary>Ou les fichiers de cette sauvegarde sont lus.</summary>
-        public TimelineSource Source { get; init; } = null!;
+        public TimelineSource Source { get; init; }
 
         public bool Encrypted { get; init; }
 

@@ -7,6 +7,9 @@ using CalreZo.Services;
 
 namespace CalreZo.ViewModels
 {
+    /// <summary>Etat d'un fichier du point affiche par rapport a la sauvegarde la plus recente.</summary>
+    public enum TimelineEntryState { Unchanged, Changed, Deleted }
+
     /// <summary>
     /// A destination offered in the timeline selector, local or remote.
     /// </summary>
@@ -48,7 +51,7 @@ namespace CalreZo.ViewModels
         public string DayText => DayLabel(Point.Date);
         public string TimeText => Point.Date.ToString("t");
 
-        public string ToolTipText => Point.Source == TimelineSource.FullScan
+        public string ToolTipText => Point.Source == TimelineSource.Catalog
             ? Point.Date.ToString("F")
             : Point.Date.ToString("F") + "\n" + Loc.T(Point.Source == TimelineSource.Archive
                 ? "Timeline_FromArchive" : "Timeline_FromCurrentCopy");

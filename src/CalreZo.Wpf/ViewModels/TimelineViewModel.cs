@@ -15,5 +15,5 @@ namespace CalreZo.ViewModels
         int Failed,
         long Bytes,
         List<string> Errors,
-        string LastTarget);
+        string? LastTarget);
 }

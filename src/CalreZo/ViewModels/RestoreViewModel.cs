@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.IO.Compression;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -52,6 +53,7 @@ namespace CalreZo.ViewModels
                 OnPropertyChanged(nameof(ShowEmptyState));
                 OnPropertyChanged(nameof(CanValidatePassword));
                 OnPropertyChanged(nameof(IsEncryptedBackup));
+                OnPropertyChanged(nameof(IsFolderBackup));
                 OnPropertyChanged(nameof(CanStartRestore));
                 LoadBackupFileInfo();
             }
@@ -387,7 +389,7 @@ namespace CalreZo.ViewModels
 
         private static string FormatFileSize(long bytes) => SizeFormatter.FormatBytes(bytes);
 
-        private async Task ValidatePasswordAsync()
+        internal async Task ValidatePasswordAsync()
         {
             if (string.IsNullOrEmpty(SelectedBackupFile))
                 return;
@@ -501,7 +503,7 @@ namespace CalreZo.ViewModels
             }
         }
 
-        private async Task RestoreEncryptedArchiveAsync()
+        internal async Task RestoreEncryptedArchiveAsync()
         {
             CurrentFile = Loc.T("Restore_DecryptingArchive");
             RestoreProgress = 10;
@@ -534,7 +536,7 @@ namespace CalreZo.ViewModels
             }
         }
 
-        private async Task RestoreEncryptedFileAsync()
+        internal async Task RestoreEncryptedFileAsync()
         {
             CurrentFile = Loc.T("Restore_DecryptingFile");
             RestoreProgress = 20;
@@ -583,7 +585,7 @@ namespace CalreZo.ViewModels
             CurrentFile = Loc.F("Restore_FileRestored", originalFileName);
         }
 
-        private async Task RestoreArchiveAsync()
+        internal async Task RestoreArchiveAsync()
         {
             CurrentFile = Loc.T("Restore_ExtractingArchive");
             await ExtractArchiveWithProgress(SelectedBackupFile, RestoreDestination);
@@ -594,7 +596,7 @@ namespace CalreZo.ViewModels
         /// et recopie chaque fichier vers la destination en conservant les sous-dossiers,
         /// en déchiffrant les fichiers .enc au passage (l'extension .enc est retirée).
         /// </summary>
-        private async Task RestoreFolderAsync()
+        internal async Task RestoreFolderAsync()
         {
             var sourceRoot = Path.GetFullPath(SelectedBackupFile);
             var destRoot = Path.GetFullPath(RestoreDestination);

@@ -1,5 +1,8 @@
 namespace CalreZo.ViewModels
 {
+    /// <summary>Que faire d'un fichier restaure deja present a destination.</summary>
+    public enum RestoreConflictChoice { Replace, KeepBoth, Skip }
+
     /// <summary>
     /// The user's answer to a restore conflict.
     /// </summary>

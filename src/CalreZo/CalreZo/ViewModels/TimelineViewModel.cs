@@ -384,7 +384,7 @@ namespace CalreZo.ViewModels
         /// <summary>Reproduit l'etat d'un fichier par rapport a la version actuelle.</summary>
         private TimelineEntryItem FileItem(CatalogEntry entry, string? location)
         {
-            var state = TimelineEntryState.None;
+            var state = TimelineEntryState.Unchanged;
             if (_latestByPath != null && _currentIndex > 0)
             {
                 if (!_latestByPath.TryGetValue(entry.Path, out var latest)) state = TimelineEntryState.Deleted;
