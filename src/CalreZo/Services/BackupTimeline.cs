@@ -407,12 +407,12 @@ public sealed class BackupTimeline : IDisposable
     }
 
     /// <summary>
-    /// Version de l'element telle qu'elle a ete copiee. Pour la copie courante, on cherche d'abord dans les
+    /// Version de l'element telle qu'elle a ete copiee. Pour un catalogue ou la copie courante, on cherche d'abord dans les
     /// versions conservees (nommees AAAA-MM-JJ_HH-mm-ss) posterieures a l'instant, puis dans le dossier courant.
     /// </summary>
     internal string? ResolveCopyPath(TimelineSnapshot snapshot, string relativePath)
     {
-        if (snapshot.Point.Source == TimelineSource.CurrentCopy)
+        if (snapshot.Point.Source is TimelineSource.Catalog or TimelineSource.CurrentCopy)
         {
             var stamp = snapshot.Point.Date.ToString("yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture);
             var versions = Path.Combine(DestinationRoot, "CalreZo-Versions");
@@ -468,7 +468,7 @@ public sealed class BackupTimeline : IDisposable
             return null;
         }
 
-        if (snapshot.Point.Source == TimelineSource.CurrentCopy)
+        if (snapshot.Point.Source is TimelineSource.Catalog or TimelineSource.CurrentCopy)
         {
             var stamp = snapshot.Point.Date.ToString("yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture);
             if (_versionFolders == null)
