@@ -33,18 +33,17 @@ public class RestoreTests
     public async Task EcranRestaurer_DossierZipZipEncEtEnc_MotDePasseVerifie_RestaureAvecProgression()
     {
         var history = new BackupHistoryService();
-        var plain = NewTask("full", false, false);
-        var plainDest = TestEnvironment.NewFolder("copie");
-        await new BackupService().PerformBackupAsync(plain, plainDest, default);
-        var zip = NewTask("full", true, false);
-        var zipDest = TestEnvironment.NewFolder("zip");
-        await new BackupService().PerformBackupAsync(zip, zipDest, default);
-        var zipEnc = NewTask("full", true, true);
-        var zipEncDest = TestEnvironment.NewFolder("zipenc");
-        await new BackupService().PerformBackupAsync(zipEnc, zipEncDest, default);
-        var enc = NewTask("full", false, true);
-        var encDest = TestEnvironment.NewFolder("enc");
-        await new BackupService().PerformBackupAsync(enc, encDest, default);
+        async Task<(BackupTask Task, string Dest)> BackupAsync(bool zip, bool encrypted)
+        {
+            var task = NewTask("full", zip, encrypted);
+            var dest = TestEnvironment.NewFolder("sauvegarde");
+            Assert.Equal(BackupStatus.Success, (await new BackupService().PerformBackupAsync(task, dest, default)).Status);
+            return (task, dest);
+        }
+        var (_, plainDest) = await BackupAsync(false, false);
+        var (zip, zipDest) = await BackupAsync(true, false);
+        var (zipEnc, zipEncDest) = await BackupAsync(true, true);
+        var (_, encDest) = await BackupAsync(false, true);
 
         var cases = new (string Path, string? Type, bool Encrypted, string Restored)[]
         {
