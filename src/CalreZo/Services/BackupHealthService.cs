@@ -142,7 +142,7 @@ namespace CalreZo.Services
             {
                 var last = taskHistory.OrderByDescending(h => h.StartTime).FirstOrDefault();
                 if (last != null && (worst.Success == null || last.StartTime > worst.Success)
-                    && (last.Status == BackupStatus.Error || last.Status == BackupStatus.SuccessWithErrors))
+                    && (last.Status == BackupStatus.Error || last.Status == BackupStatus.Warning))
                 {
                     failureInfo = last.Status == BackupStatus.Error
                         ? Loc.F("Health_LastAttemptFailed", ShortDate(last.StartTime))
