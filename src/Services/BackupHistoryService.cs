@@ -120,6 +120,28 @@ namespace CalreZo.Services
             });
         }
 
+        /// <summary>Vérification d'une destination : réussie, ou en erreur avec les problèmes constatés.</summary>
+        public Task AddVerificationEntryAsync(BackupTask task, string destinationName, VerificationReport report)
+        {
+            var item = new BackupHistoryItem
+            {
+                TaskId = "VERIFY",
+                TaskName = $"{task.Name} ({destinationName})",
+                StartTime = report.Date,
+                EndTime = report.Date + report.Duration,
+                Duration = report.Duration,
+                Status = report.IsHealthy ? BackupStatus.Success : BackupStatus.Error,
+                TotalFiles = report.Checked,
+                ProcessedFiles = report.Checked - report.Damaged - report.Missing,
+                FailedFiles = report.Damaged + report.Missing,
+                ProcessedSize = report.Bytes,
+                Errors = report.Problems.ToList()
+            };
+            if (report.FatalError != null)
+                item.Errors.Insert(0, report.FatalError);
+            return AddAsync(item);
+        }
+
         /// <summary>Compteurs des sauvegardes (restaurations et vérifications à part).</summary>
         public BackupStatistics GetStatistics()
         {
