@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using CalreZo.Models;
 using CalreZo.Services;
 using Xunit;
@@ -6,6 +7,108 @@ namespace CalreZo.Tests;
 
 public class VerificationTests
 {
+    private static readonly string A = Path.Combine("A", "a.txt"), C = Path.Combine("B", "c.txt");
+
+    private static async Task<(BackupTaskManager, BackupHistoryService, BackupSchedulerService, BackupVerificationService)> ServicesAsync()
+    {
+        TaskStoreTests.ResetTasks();
+        var manager = new BackupTaskManager();
+        var history = new BackupHistoryService();
+        var scheduler = new BackupSchedulerService(manager, new BackupService(), history);
+        return (manager, history, scheduler, new BackupVerificationService(manager, scheduler, history, null, AppSettingsService.Instance));
+    }
+
+    /// <summary>Abîme la copie de a.txt (même taille, même date) et fait disparaître celle de c.txt.</summary>
+    private static void Damage(string dest, bool zip, bool encrypted)
+    {
+        if (zip)
+        {
+            using var archive = ZipFile.Open(BackupService.ListTaskArchives(dest, "Essai incremental")[0].Path, ZipArchiveMode.Update);
+            using (var writer = new StreamWriter(archive.GetEntry("A/a.txt")!.Open())) writer.Write("a v2");
+            archive.GetEntry("B/c.txt")!.Delete();
+            return;
+        }
+        var suffix = encrypted ? ".enc" : "";
+        var copy = Path.Combine(dest, A) + suffix;
+        var (bytes, date) = (File.ReadAllBytes(copy), File.GetLastWriteTime(copy));
+        bytes[^1] ^= 0x5A;
+        File.WriteAllBytes(copy, bytes);
+        File.SetLastWriteTime(copy, date);
+        File.Delete(Path.Combine(dest, C) + suffix);
+    }
+
+    [Theory]
+    [InlineData(false, false)]
+    [InlineData(true, false)]
+    [InlineData(false, true)]
+    public async Task VerifierMaintenant_CopiesAbimeesOuManquantes_SignaleesPuisRecopiees(bool zip, bool encrypted)
+    {
+        // Le service nomme un type WinForms (notification) : on passe par le vérificateur qu'il appelle.
+        var (manager, history, scheduler, _) = await ServicesAsync();
+        var task = BackupEngineTests.NewTask("incremental", zip, encrypted);
+        var dest = new BackupDestination { Path = TestEnvironment.NewFolder("verif") };
+        task.Destinations.Add(dest);
+        await manager.AddTaskAsync(task);
+        Assert.Equal(BackupStatus.Success, (await scheduler.ExecuteTaskAsync(task)).Status);
+        Task<VerificationReport> Verify(bool full, int sample = BackupVerificationService.SampleSize)
+            => BackupVerifier.VerifyAsync(task, dest.Path, full, sample, null, default);
+
+        var healthy = await Verify(full: true);
+        Assert.True(healthy.IsHealthy, healthy.FatalError);
+        Assert.Equal((3, 0), (healthy.Checked, healthy.WithoutFingerprint));
+
+        Damage(dest.Path, zip, encrypted);
+        var bad = await Verify(full: true);
+        Assert.Equal((1, 1), (bad.Damaged, bad.Missing));
+        Assert.Equal(new[] { A, C }, bad.BadFiles.Order());
+        // Le test de restauration d'un échantillon voit les mêmes problèmes.
+        var quick = await Verify(full: false);
+        Assert.Equal((false, 3, 1, 1), (quick.Full, quick.Checked, quick.Damaged, quick.Missing));
+        await history.AddVerificationEntryAsync(task, dest.ShortName, bad);
+        Assert.Equal(BackupStatus.Error, history.History.Last(h => h.TaskId == "VERIFY").Status);
+
+        // Comme le service : fichiers à recopier ; la sauvegarde suivante les recopie, inchangés à la source.
+        dest.PendingRecopy.AddRange(bad.BadFiles);
+        dest.VerificationProblem = "abîmé";
+        Assert.Equal(BackupStatus.Success, (await scheduler.ExecuteTaskAsync(task)).Status);
+        Assert.Empty(dest.PendingRecopy);
+        Assert.Null(dest.VerificationProblem);
+        Assert.True((await Verify(full: true)).IsHealthy);
+        Assert.Equal(1, (await Verify(full: false, sample: 1)).Checked);
+    }
+
+    [Fact]
+    public async Task VerificationPeriodique_NeLanceQueLesDestinationsDues()
+    {
+        var (manager, _, _, verification) = await ServicesAsync();
+        var settings = AppSettingsService.Instance.Current;
+        (settings.VerifyFullEnabled, settings.VerifyFullDays, settings.VerifyQuickEnabled, settings.VerifyQuickDays) = (true, 30, true, 7);
+        var now = DateTime.Now;
+        BackupDestination Dest(DateTime? full, DateTime? quick) => new()
+        {
+            Path = TestEnvironment.NewFolder("periodique"), LastSuccessfulRun = now, LastFullVerification = full, LastQuickVerification = quick
+        };
+        var task = BackupEngineTests.NewTask("mirror", zip: false, encrypted: false);
+        // Relue hier (le test de restauration compte la relecture complète), jamais sauvegardée, désactivée, dossier absent.
+        task.Destinations.AddRange([Dest(now.AddDays(-1), now.AddDays(-20)), Dest(null, null), Dest(null, null), Dest(null, null)]);
+        (task.Destinations[1].LastSuccessfulRun, task.Destinations[2].Enabled) = (null, false);
+        task.Destinations[3].Path += "-absent";
+        await manager.AddTaskAsync(task);
+        await verification.CheckDueAsync();
+
+        // Due, mais la tâche est suspendue par le garde-fou.
+        var due = Dest(now.AddDays(-31), now);
+        task.Destinations.Add(due);
+        task.ProtectionHold = new ProtectionHold();
+        await verification.CheckDueAsync();
+        task.ProtectionHold = null;
+        var started = await Record.ExceptionAsync(verification.CheckDueAsync);
+        settings.VerifyFullEnabled = false;
+        // Sous Linux, la vérification lancée bute sur la notification (type WinForms) : elle a bien été lancée.
+        if (started is not FileNotFoundException { Message: var m } || !m.Contains("System.Windows.Forms"))
+            Assert.True(DateTime.Now - due.LastFullVerification < TimeSpan.FromMinutes(1));
+    }
+
     [Fact]
     public void Sante_DerniereReussiteTropAncienne_EnRetard_RecenteNon()
     {
