@@ -153,6 +153,10 @@ public class BackupEngineTests
         var catalog = await BackupCatalog.ReadAsync(BackupCatalog.List(dest)[0], Password, default);
         Assert.True(catalog.Files.Single(f => f.Path == Rel("B", "lien.txt")).Failed);
 
+        // Copie signalée abîmée par la vérification : recopiée même inchangée.
+        var again = await new BackupService { ForceRecopy = new() { Rel("A", "a.txt") } }.PerformBackupAsync(task, dest, default);
+        Assert.Equal(1, again.ProcessedFiles);
+
         await Assert.ThrowsAsync<InvalidBackupPasswordException>(() => BackupCatalog.ReadAsync(BackupCatalog.List(dest)[0], "faux", default));
         var copy = Path.Combine(dest, "A", "a.txt.enc");
         Assert.False(await EncryptionHelper.VerifyPasswordAsync(copy, "faux"));
