@@ -31,6 +31,7 @@ public partial class SettingsView : UserControl
         CmbLanguage.SelectedItem = LocalizationManager.Languages.FirstOrDefault(l => l.Code == LocalizationManager.Instance.CurrentLanguage);
         ChkMinimizeToTray.IsChecked = s.MinimizeToTray;
         ChkStartWithWindows.IsChecked = s.StartWithWindows;
+        TxtUpdateCheckUrl.Text = s.UpdateCheckUrl;
 
         ChkShowNotifications.IsChecked = s.ShowNotifications;
         ChkNotifySuccess.IsChecked = s.NotifySuccess;
@@ -136,6 +137,7 @@ public partial class SettingsView : UserControl
     {
         var s = ReadEmailForm(AppSettingsService.Instance.Current);
         s.MinimizeToTray = ChkMinimizeToTray.IsChecked == true;
+        s.UpdateCheckUrl = TxtUpdateCheckUrl.Text.Trim();
         s.ShowNotifications = ChkShowNotifications.IsChecked == true;
         s.NotifySuccess = ChkNotifySuccess.IsChecked == true;
         s.NotifyErrors = ChkNotifyErrors.IsChecked == true;
