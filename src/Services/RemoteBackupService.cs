@@ -49,9 +49,11 @@ public class RemoteBackupService
         }
         _open = openStorage;
         _folder = destination.RemoteFolder;
-        var staging = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "CalreZo-Envoi-" + Guid.NewGuid().ToString("N"))).FullName;
+        var staging = NewStagingFolder(task.SourceFolders);
         try
         {
+            // Le parcours des sources ne doit jamais passer par le dossier de transit.
+            BackupService.ValidateSourcesAndDestination(task.SourceFolders, staging);
             Report(0, Loc.T("Engine_Scanning"));
             var staged = await StageAsync(task, staging, cancellationToken);
             if (task.CompressionEnabled)
@@ -139,6 +141,21 @@ public class RemoteBackupService
     }
 
     // ------------------------------------------------------------------ état distant en transit
+
+    /// <summary>Dossier de transit neuf hors de toutes les sources : sous le dossier temporaire, le dossier de données de
+    /// CalreZo, ou à la racine d'un disque fixe (le dossier temporaire si aucun ne convient : la sauvegarde est refusée).</summary>
+    private static string NewStagingFolder(List<string> sources)
+    {
+        var name = "CalreZo-Envoi-" + Guid.NewGuid().ToString("N");
+        var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalreZo");
+        var drives = DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed).Select(d => d.RootDirectory.FullName);
+        var folder = new[] { Path.GetTempPath(), data }.Concat(drives).Select(b => Path.Combine(b, name)).FirstOrDefault(f =>
+        {
+            try { BackupService.ValidateSourcesAndDestination(sources, f); return true; }
+            catch (InvalidOperationException) { return false; }
+        });
+        return Directory.CreateDirectory(folder ?? Path.Combine(Path.GetTempPath(), name)).FullName;
+    }
 
     /// <summary>
     /// Recopie dans le dossier de transit le dernier catalogue et, vides, les autres catalogues et les archives de la

@@ -189,6 +189,33 @@ public class RemoteTests
         Assert.Equal(Loc.T("Remote_FtpAuthFailed"), Assert.Single(result.Errors));
     }
 
+    /// <summary>Source contenant le dossier temporaire (le profil entier sous Windows) : le transit se fait ailleurs.</summary>
+    [Fact]
+    public async Task Sauvegarde_CompresseeAvecTemporaireDansLaSource_TransitHorsDesSources()
+    {
+        var task = BackupEngineTests.NewTask("full", zip: true, encrypted: false);
+        var temp = Directory.CreateDirectory(Path.Combine(task.SourceFolders[0], "Temp")).FullName;
+        var destination = new BackupDestination { Type = "ftp", Ftp = RemoteServers.Config("ftp") };
+        var saved = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", temp);
+        BackupResult result;
+        try
+        {
+            result = await new RemoteBackupService().PerformBackupAsync(task, destination,
+                ct => RemoteTransferService.OpenStorageAsync(destination.Ftp, ct), CancellationToken.None);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TMPDIR", saved);
+        }
+        Assert.True(result.Status == BackupStatus.Success, string.Join("\n", result.Errors));
+        using var storage = await RemoteBackupService.OpenTaskStorageAsync(task, destination, CancellationToken.None);
+        var catalog = await RemoteBackupService.DownloadCatalogAsync(storage,
+            (await RemoteBackupService.ListCatalogsAsync(storage, CancellationToken.None))[0], null, CancellationToken.None);
+        Assert.Equal(3, catalog.Files.Count);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(temp));
+    }
+
     /// <summary>Tout le dossier de la tâche, téléchargé dans un dossier local.</summary>
     private static async Task<string> DownloadAllAsync(IBackupStorage storage)
     {
