@@ -1,5 +1,6 @@
 using CalreZo.Models;
 using CalreZo.Services;
+using CalreZo.ViewModels;
 using Xunit;
 
 namespace CalreZo.Tests;
@@ -175,6 +176,18 @@ public class RemoteTests
         var deposited = RecoveryKeyService.Read(Path.Combine(local, RecoveryKeyService.FileName));
         if (secured) Assert.Equal(task.EncryptionPassword, RecoveryKeyService.Unwrap(deposited, recoveryKey!));
         else Assert.Null(deposited);
+
+        // La frise ouvre la destination comme le programme : deux points, le plus récent d'abord, et l'ancien
+        // restaure a.txt d'alors ; tâche chiffrée dont le mot de passe n'est pas enregistré ici : il est demandé.
+        var (password, asked) = (task.EncryptionPassword, 0);
+        (task.EncryptionPassword, task.Destinations) = ("", new List<BackupDestination> { destination });
+        using var vm = new TimelineViewModel(task, null) { AskPassword = () => { asked++; return password; } };
+        await vm.OpenAsync(vm.Destinations.Single());
+        Assert.Equal(new[] { second.StartTime, first.StartTime }, vm.Points.Select(p => p.Point.Date));
+        await vm.GoToAsync(1);
+        vm.OpenFolder("A");
+        Assert.Equal("a v1", await RestoreTests.RestoreToFolderAsync(vm, "a.txt"));
+        Assert.Equal(secured, asked > 0);
     }
 
     [Fact]

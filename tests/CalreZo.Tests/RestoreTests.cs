@@ -119,7 +119,7 @@ public class RestoreTests
         Assert.Equal("a v2 plus longue", await RestoreToFolderAsync(copy, "a.txt"));
     }
 
-    private static async Task<string> RestoreToFolderAsync(TimelineViewModel vm, string name)
+    internal static async Task<string> RestoreToFolderAsync(TimelineViewModel vm, string name)
     {
         var target = TestEnvironment.NewFolder("vers");
         var summary = await vm.RestoreAsync(vm.Items.Where(i => i.Name == name).ToList(), target, _ => throw new Exception(), null, default);
