@@ -142,7 +142,7 @@ namespace CalreZo.Services
         // Copie simple
         // ------------------------------------------------------------------
 
-        private async Task CopyAsync(BackupTask task, string destinationRoot, List<SourceFile> files,
+        private protected virtual async Task CopyAsync(BackupTask task, string destinationRoot, List<SourceFile> files,
             List<(string SourcePath, string FolderName)> roots, List<string> unreadable, BackupCatalog? previous,
             BackupCatalog catalog, DerivedKey? key, BackupResult result, CancellationToken cancellationToken)
         {
@@ -565,7 +565,7 @@ namespace CalreZo.Services
 
         internal static bool SameTime(DateTime a, DateTime b) => Math.Abs((a - b).TotalSeconds) < 2.1;
 
-        private void Report(int percentage, string status, bool force = false)
+        private protected void Report(int percentage, string status, bool force = false)
         {
             if (_progress == null || (!force && _lastReport.ElapsedMilliseconds < 200)) return;
             _lastReport.Restart();

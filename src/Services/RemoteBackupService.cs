@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using Newtonsoft.Json;
 using CalreZo.Helpers;
 using CalreZo.Models;
 
@@ -10,9 +8,9 @@ namespace CalreZo.Services;
 /// dossier de la tâche (<see cref="BackupDestination.RemoteFolder"/>) : copies (« .enc » si chiffrées), versions,
 /// archives, catalogues et .backup-metadata.json.
 /// <para>Un dossier local de transit tient une miniature de l'état distant (le dernier catalogue, et des fichiers
-/// vides au nom des autres catalogues et des archives) : en mode compressé le moteur local y travaille tel quel ;
-/// ce qu'il y ajoute est envoyé, ce qu'il en retire est effacé du serveur. En copie simple, les fichiers partent
-/// directement, comparés au dernier catalogue.</para>
+/// vides au nom des autres catalogues et des archives) : le moteur local y travaille tel quel ; ce qu'il y ajoute
+/// est envoyé, ce qu'il en retire est effacé du serveur. En copie simple, les fichiers partent directement, comparés
+/// au dernier catalogue.</para>
 /// </summary>
 public class RemoteBackupService
 {
@@ -56,21 +54,15 @@ public class RemoteBackupService
             BackupService.ValidateSourcesAndDestination(task.SourceFolders, staging);
             Report(0, Loc.T("Engine_Scanning"));
             var staged = await StageAsync(task, staging, cancellationToken);
-            if (task.CompressionEnabled)
+            // Le moteur local fait tout le travail dans le dossier de transit (en copie simple, il envoie les fichiers au
+            // serveur) ; ses progrès occupent les neuf premiers dixièmes.
+            var engine = new Engine(this, new Scaled(_progress))
             {
-                // Le moteur local fait tout le travail ; ses progrès occupent les neuf premiers dixièmes.
-                var engine = new BackupService(new Scaled(_progress))
-                {
-                    ConfirmSuspicious = ConfirmSuspicious,
-                    SkipRansomwareCheck = SkipRansomwareCheck,
-                    ForceRecopy = ForceRecopy
-                };
-                result = await engine.PerformBackupAsync(task, staging, cancellationToken);
-            }
-            else
-            {
-                await CopyAsync(task, staging, result, cancellationToken);
-            }
+                ConfirmSuspicious = ConfirmSuspicious,
+                SkipRansomwareCheck = SkipRansomwareCheck,
+                ForceRecopy = ForceRecopy
+            };
+            result = await engine.PerformBackupAsync(task, staging, cancellationToken);
 
             if (result.Status != BackupStatus.Error)
             {
@@ -215,130 +207,105 @@ public class RemoteBackupService
 
     // ------------------------------------------------------------------ copie simple
 
-    private async Task CopyAsync(BackupTask task, string staging, BackupResult result, CancellationToken ct)
+    /// <summary>Le moteur local sur le dossier de transit ; en copie simple, les fichiers partent directement au serveur,
+    /// comparés au dernier catalogue.</summary>
+    private sealed class Engine(RemoteBackupService remote, IProgress<BackupProgress> progress) : BackupService(progress)
     {
-        if (task.EncryptionEnabled && string.IsNullOrEmpty(task.EncryptionPassword))
+        private protected override async Task CopyAsync(BackupTask task, string staging, List<SourceFile> files,
+            List<(string SourcePath, string FolderName)> roots, List<string> unreadable, BackupCatalog? previous,
+            BackupCatalog catalog, DerivedKey? key, BackupResult result, CancellationToken ct)
         {
-            throw new InvalidOperationException(Loc.T("NewTask_PasswordRequired"));
-        }
-        var roots = BackupService.BuildDestinationFolderNames(task.SourceFolders);
-        var unreadable = new List<string>();
-        var filter = new ExclusionFilter(task.ExclusionPatterns, task.ExcludeHiddenAndSystem);
-        var files = await Task.Run(() => BackupService.Scan(roots, filter, result, unreadable, ct), ct);
-        if (files.Count == 0 && roots.All(r => !Directory.Exists(r.SourcePath)))
-        {
-            throw new DirectoryNotFoundException(Loc.T("Engine_NoSourceFound"));
-        }
-
-        var previousFile = BackupCatalog.List(staging).FirstOrDefault();
-        BackupCatalog? previous = null;
-        try
-        {
-            previous = previousFile == null ? null : await BackupCatalog.ReadAsync(previousFile, task.EncryptionPassword, ct);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            Logger.Warning($"[Distant] Catalogue precedent illisible : {ex.Message}");
-        }
-
-        // Garde anti-rançongiciel : celle du moteur local.
-        if (!SkipRansomwareCheck)
-        {
-            await RansomwareGuard.CheckBeforeBackupAsync(files, unreadable, previous, ConfirmSuspicious, result, ct);
-        }
-        var key = task.EncryptionEnabled ? EncryptionHelper.DeriveKey(task.EncryptionPassword, RandomNumberGenerator.GetBytes(16)) : null;
-        var suffix = key != null ? ".enc" : string.Empty;
-        var catalog = new BackupCatalog
-        {
-            TaskId = task.Id,
-            TaskName = task.Name,
-            Date = result.StartTime,
-            BackupType = result.BackupType is BackupType.Incremental or BackupType.Differential ? "incr" : "full",
-            Roots = roots.ToDictionary(r => r.FolderName, r => r.SourcePath, StringComparer.OrdinalIgnoreCase)
-        };
-        // Copies déjà sur le serveur, au format de cette sauvegarde (chiffré ou non).
-        var before = (previous?.Encrypted == (key != null) ? previous.Files : new List<CatalogEntry>()).Where(e => !e.Failed)
-            .GroupBy(e => e.Path, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-        var force = new HashSet<string>(ForceRecopy ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
-        var versionRoot = StoragePath.Combine(BackupService.VersionsFolder, catalog.Stamp);
-        var keepVersions = task.VersionsToKeep > 0;
-
-        for (var i = 0; i < files.Count; i++)
-        {
-            var file = files[i];
-            var entry = new CatalogEntry { Path = file.Relative, Size = file.Info.Length, Modified = file.Info.LastWriteTime };
-            var known = before.TryGetValue(file.Relative, out var old);
-            var unchanged = known && old!.Size == entry.Size && BackupService.SameTime(old.Modified, entry.Modified);
-            if (unchanged && result.BackupType != BackupType.Full && !force.Contains(file.Relative))
-            {
-                entry.Hash = old!.Hash;
-            }
-            else
-            {
-                Report(5 + i * 85 / files.Count, Loc.F("Engine_Copying", file.Info.Name));
-                try
-                {
-                    var target = StoragePath.FromRelative(file.Relative) + suffix;
-                    entry.Hash = await SendFileAsync(file.Info, target, key, staging, ct);
-                    if (known && keepVersions && !unchanged)
-                    {
-                        await Remote(s => s.MoveAsync(target, StoragePath.Combine(versionRoot, target), ct), ct);
-                    }
-                    await Remote(s => s.MoveAsync(target + TempSuffix, target, ct), ct);
-                    result.ProcessedFiles++;
-                    result.ProcessedSize += file.Info.Length;
-                }
-                catch (Exception ex) when (ex is SourceReadException or UnauthorizedAccessException)
-                {
-                    entry.Failed = true;
-                    BackupService.FileFailed(result, file.Relative, ex.InnerException ?? ex);
-                }
-            }
-            catalog.Files.Add(entry);
-        }
-
-        // Ce qui n'est plus dans les sources (ou dans l'autre format) part dans les versions, ou disparaît sans versions.
-        var expected = new HashSet<string>(files.Select(f => StoragePath.FromRelative(f.Relative) + suffix), StringComparer.OrdinalIgnoreCase);
-        var previousSuffix = previous?.Encrypted == true ? ".enc" : string.Empty;
-        foreach (var gone in previous?.Files ?? new List<CatalogEntry>())
-        {
-            var path = StoragePath.FromRelative(gone.Path) + previousSuffix;
-            var root = roots.FirstOrDefault(r => gone.Path.StartsWith(r.FolderName + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
-            if (gone.Failed || expected.Contains(path) || root.SourcePath == null || !Directory.Exists(root.SourcePath)
-                || unreadable.Any(u => gone.Path.StartsWith(u + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
-            {
-                continue;
-            }
             try
             {
-                await Remote(s => keepVersions ? s.MoveAsync(path, StoragePath.Combine(versionRoot, path), ct) : s.DeleteFileAsync(path, ct), ct);
+                await SendAsync(task, staging, files, roots, unreadable, previous, catalog, key, result, ct);
             }
-            catch (FileNotFoundException)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                // Déjà absent du serveur : rien à ranger.
+                // Erreur du serveur dite comme à la connexion.
+                throw new IOException(RemoteTransferService.Describe(ex), ex);
             }
         }
 
-        // Versions conservées : les VersionsToKeep plus récentes ; les autres reproduites en transit pour l'élagage.
-        var versions = (await Remote(s => s.ListAsync(BackupService.VersionsFolder, ct), ct))
-            .Where(v => v.IsDirectory && v.Name.Length == 19).Select(v => v.Name).Order(StringComparer.Ordinal).ToList();
-        foreach (var old in versions.SkipLast(task.VersionsToKeep))
+        private async Task SendAsync(BackupTask task, string staging, List<SourceFile> files,
+            List<(string SourcePath, string FolderName)> roots, List<string> unreadable, BackupCatalog? previous,
+            BackupCatalog catalog, DerivedKey? key, BackupResult result, CancellationToken ct)
         {
-            await Remote(s => s.DeleteDirectoryAsync(StoragePath.Combine(BackupService.VersionsFolder, old), ct), ct);
-        }
-        foreach (var kept in versions.TakeLast(task.VersionsToKeep))
-        {
-            Directory.CreateDirectory(Path.Combine(staging, BackupService.VersionsFolder, kept));
-        }
+            var suffix = key != null ? ".enc" : string.Empty;
+            // Copies déjà sur le serveur, au format de cette sauvegarde (chiffré ou non).
+            var before = (previous?.Encrypted == (key != null) ? previous.Files : new List<CatalogEntry>()).Where(e => !e.Failed)
+                .GroupBy(e => e.Path, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+            var force = new HashSet<string>(ForceRecopy ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
+            var versionRoot = StoragePath.Combine(BackupService.VersionsFolder, catalog.Stamp);
+            var keepVersions = task.VersionsToKeep > 0;
 
-        Report(90, Loc.T("Engine_WritingCatalog"));
-        result.TotalFiles = files.Count;
-        catalog.Status = result.FailedFiles == 0 ? "Success" : "PartialSuccess";
-        await BackupCatalog.WriteAsync(staging, catalog, key, ct);
-        BackupService.PruneCatalogs(task, staging);
-        await File.WriteAllTextAsync(Path.Combine(staging, BackupService.MetadataFile),
-            JsonConvert.SerializeObject(new BackupMetadata { LastBackup = catalog.Date }, Formatting.Indented), ct);
-        result.Status = result.FailedFiles > 0 || result.Warnings.Count > 0 ? BackupStatus.Warning : BackupStatus.Success;
+            for (var i = 0; i < files.Count; i++)
+            {
+                var file = files[i];
+                var entry = new CatalogEntry { Path = file.Relative, Size = file.Info.Length, Modified = file.Info.LastWriteTime };
+                var known = before.TryGetValue(file.Relative, out var old);
+                var unchanged = known && old!.Size == entry.Size && BackupService.SameTime(old.Modified, entry.Modified);
+                if (unchanged && result.BackupType != BackupType.Full && !force.Contains(file.Relative))
+                {
+                    entry.Hash = old!.Hash;
+                }
+                else
+                {
+                    Report(5 + i * 90 / files.Count, Loc.F("Engine_Copying", file.Info.Name));
+                    try
+                    {
+                        var target = StoragePath.FromRelative(file.Relative) + suffix;
+                        entry.Hash = await remote.SendFileAsync(file.Info, target, key, staging, ct);
+                        if (known && keepVersions && !unchanged)
+                        {
+                            await remote.Remote(s => s.MoveAsync(target, StoragePath.Combine(versionRoot, target), ct), ct);
+                        }
+                        await remote.Remote(s => s.MoveAsync(target + TempSuffix, target, ct), ct);
+                        result.ProcessedFiles++;
+                        result.ProcessedSize += file.Info.Length;
+                    }
+                    catch (Exception ex) when (ex is SourceReadException or UnauthorizedAccessException)
+                    {
+                        entry.Failed = true;
+                        BackupService.FileFailed(result, file.Relative, ex.InnerException ?? ex);
+                    }
+                }
+                catalog.Files.Add(entry);
+            }
+
+            // Ce qui n'est plus dans les sources (ou dans l'autre format) part dans les versions, ou disparaît sans versions.
+            var expected = new HashSet<string>(files.Select(f => StoragePath.FromRelative(f.Relative) + suffix), StringComparer.OrdinalIgnoreCase);
+            var previousSuffix = previous?.Encrypted == true ? ".enc" : string.Empty;
+            foreach (var gone in previous?.Files ?? new List<CatalogEntry>())
+            {
+                var path = StoragePath.FromRelative(gone.Path) + previousSuffix;
+                var root = roots.FirstOrDefault(r => gone.Path.StartsWith(r.FolderName + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+                if (gone.Failed || expected.Contains(path) || root.SourcePath == null || !Directory.Exists(root.SourcePath)
+                    || unreadable.Any(u => gone.Path.StartsWith(u + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+                {
+                    continue;
+                }
+                try
+                {
+                    await remote.Remote(s => keepVersions ? s.MoveAsync(path, StoragePath.Combine(versionRoot, path), ct) : s.DeleteFileAsync(path, ct), ct);
+                }
+                catch (FileNotFoundException)
+                {
+                    // Déjà absent du serveur : rien à ranger.
+                }
+            }
+
+            // Versions conservées : les VersionsToKeep plus récentes ; les autres reproduites en transit pour l'élagage.
+            var versions = (await remote.Remote(s => s.ListAsync(BackupService.VersionsFolder, ct), ct))
+                .Where(v => v.IsDirectory && v.Name.Length == 19).Select(v => v.Name).Order(StringComparer.Ordinal).ToList();
+            foreach (var old in versions.SkipLast(task.VersionsToKeep))
+            {
+                await remote.Remote(s => s.DeleteDirectoryAsync(StoragePath.Combine(BackupService.VersionsFolder, old), ct), ct);
+            }
+            foreach (var kept in versions.TakeLast(task.VersionsToKeep))
+            {
+                Directory.CreateDirectory(Path.Combine(staging, BackupService.VersionsFolder, kept));
+            }
+        }
     }
 
     /// <summary>Envoie un fichier source (chiffré au passage dans le dossier de transit) sous son nom temporaire ;
