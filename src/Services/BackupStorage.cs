@@ -111,16 +111,16 @@ internal sealed class TlsTrust
         }
     }
 
-    /// <summary>Test de connexion commun à S3 et WebDAV : <paramref name="connect"/> rend le dossier des sauvegardes.</summary>
-    public static async Task<RemoteConnectionResult> TestAsync(bool encrypted, Func<Task<string>> connect, Func<Exception, string> describe)
+    /// <summary>Test de connexion commun à S3 et WebDAV : le stockage ouvert par <paramref name="open"/> dit où vont les sauvegardes.</summary>
+    public static async Task<RemoteConnectionResult> TestAsync(bool encrypted, Func<Task<IBackupStorage>> open, Func<Exception, string> describe)
     {
         try
         {
-            var folder = await connect();
+            using var storage = await open();
             return new RemoteConnectionResult
             {
                 Success = true,
-                Message = Loc.T(encrypted ? "Remote_ConnectedEncrypted" : "Remote_ConnectedPlain") + "\n\n" + Loc.F("Remote_BackupsGoTo", folder)
+                Message = Loc.T(encrypted ? "Remote_ConnectedEncrypted" : "Remote_ConnectedPlain") + "\n\n" + Loc.F("Remote_BackupsGoTo", storage.Description)
             };
         }
         catch (UntrustedServerException ex)

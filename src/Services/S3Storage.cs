@@ -45,11 +45,7 @@ public sealed class S3Storage : IBackupStorage
     public string Description => $"S3 {_bucket} : {(_prefix.Length > 0 ? _prefix : "/")}";
 
     public static Task<RemoteConnectionResult> TestAsync(FtpConfig config, CancellationToken cancellationToken)
-        => TlsTrust.TestAsync(!StorageProviders.IsPlainHttp(config.Host), async () =>
-        {
-            using var storage = await OpenAsync(config, cancellationToken);
-            return storage.Description;
-        }, Describe);
+        => TlsTrust.TestAsync(!StorageProviders.IsPlainHttp(config.Host), () => OpenAsync(config, cancellationToken), Describe);
 
     /// <summary>Ouvre le bucket et vérifie clés et bucket par une première lecture.</summary>
     public static async Task<IBackupStorage> OpenAsync(FtpConfig config, CancellationToken cancellationToken)

@@ -38,11 +38,7 @@ public sealed class WebDavStorage : IBackupStorage
     public string Description => $"WebDAV {_base.Authority} : {Uri.UnescapeDataString(Url(string.Empty, true).AbsolutePath)}";
 
     public static Task<RemoteConnectionResult> TestAsync(FtpConfig config, CancellationToken cancellationToken)
-        => TlsTrust.TestAsync(!WebDavProviders.IsPlainHttp(config.Host), async () =>
-        {
-            using var storage = await OpenAsync(config, cancellationToken);
-            return storage.Description;
-        }, ex => ex switch
+        => TlsTrust.TestAsync(!WebDavProviders.IsPlainHttp(config.Host), () => OpenAsync(config, cancellationToken), ex => ex switch
         {
             WebDavException { Status: HttpStatusCode.Unauthorized } => Loc.T("WebDav_AuthFailed"),
             HttpRequestException => Loc.F("Remote_Unreachable", ex.GetBaseException().Message),
