@@ -12,14 +12,6 @@ if ! /usr/bin/python3 -c "import aiosmtpd, pyftpdlib, OpenSSL" 2>/dev/null || ! 
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3-aiosmtpd python3-pyftpdlib python3-openssl openssh-server apache2 >/dev/null
 fi
 
-# Serveur SMTP des rapports par e-mail (aiosmtpd) : 127.0.0.1:2587, messages dans /tmp/calrezo-smtp/mail.
-if ! listening 2587; then
-  mkdir -p /tmp/calrezo-smtp
-  setsid /usr/bin/python3 tests/smtp_server.py /tmp/calrezo-smtp/mail 2587 \
-    >/tmp/calrezo-smtp/server.log 2>&1 </dev/null &
-  for _ in $(seq 50); do listening 2587 && break; sleep 0.2; done
-fi
-
 # Serveurs distants (FTP, FTPS, SFTP, S3, WebDAV) : mêmes identifiants et ports que tests/CalreZo.Tests/RemoteTests.cs
 USER_NAME=calrezo PASSWORD=calrezo-test S3_KEY=AKIACALREZOTEST12345 S3_SECRET=calrezo-secret
 FTP_PORT=2121 FTPS_PORT=2990 SFTP_PORT=2222 S3_PORT=9443 DAV_PORT=8443
@@ -45,6 +37,8 @@ start() { # port commande... : démarre en arrière-plan si rien n'écoute, puis
     for _ in $(seq 50); do listening "$port" && return; sleep 0.2; done
     echo "serveur de test muet sur le port $port :" >&2; cat "$STATE/log/$port.log" >&2; exit 1
 }
+# Serveur SMTP des rapports par e-mail (aiosmtpd) : 127.0.0.1:2587, messages dans /tmp/calrezo-smtp/mail.
+start 2587 /usr/bin/python3 tests/smtp_server.py /tmp/calrezo-smtp/mail 2587
 start $FTP_PORT /usr/bin/python3 tests/servers/ftp.py $FTP_PORT "$STATE/ftp" $USER_NAME $PASSWORD
 start $FTPS_PORT /usr/bin/python3 tests/servers/ftp.py $FTPS_PORT "$STATE/ftp" $USER_NAME $PASSWORD "$STATE/cert.pem" "$STATE/key.pem"
 start $S3_PORT "$MOTO_PY" tests/servers/s3.py $S3_PORT $S3_KEY $S3_SECRET "$STATE/cert.pem" "$STATE/key.pem"
