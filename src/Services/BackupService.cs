@@ -164,7 +164,7 @@ namespace CalreZo.Services
             {
                 var target = Path.Combine(destinationRoot, file.Relative) + suffix;
                 var existing = new FileInfo(target);
-                var unchanged = existing.Exists && SameTime(existing.LastWriteTimeUtc, file.Info.LastWriteTimeUtc)
+                var unchanged = existing.Exists && BackupTimeline.SameTime(existing.LastWriteTimeUtc, file.Info.LastWriteTimeUtc)
                                 && (key != null || existing.Length == file.Info.Length);
                 var entry = new CatalogEntry { Path = file.Relative, Size = file.Info.Length, Modified = file.Info.LastWriteTime };
 
@@ -200,7 +200,7 @@ namespace CalreZo.Services
                         FileFailed(result, file.Relative, ex);
                     }
                 }
-                else if (before.TryGetValue(file.Relative, out var old) && old.Size == entry.Size && SameTime(old.Modified, entry.Modified))
+                else if (before.TryGetValue(file.Relative, out var old) && old.Size == entry.Size && BackupTimeline.SameTime(old.Modified, entry.Modified))
                 {
                     // Fichier inchangé : l'empreinte vient du catalogue précédent.
                     entry.Hash = old.Hash;
@@ -388,7 +388,7 @@ namespace CalreZo.Services
                         var file = files[i];
                         var entry = new CatalogEntry { Path = file.Relative, Size = file.Info.Length, Modified = file.Info.LastWriteTime };
                         if (baseline.TryGetValue(file.Relative, out var before) && before.Size == entry.Size
-                            && SameTime(before.Modified, entry.Modified) && !force.Contains(file.Relative))
+                            && BackupTimeline.SameTime(before.Modified, entry.Modified) && !force.Contains(file.Relative))
                         {
                             entry.Archive = before.Archive;
                             entry.Hash = before.Hash;
@@ -486,8 +486,8 @@ namespace CalreZo.Services
             if (task.CompressionEnabled)
             {
                 var oldest = ListTaskArchives(destinationRoot, task.Name).LastOrDefault();
-                if (oldest != null && DateTime.TryParseExact(oldest.Stamp, ArchiveStampFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
-                    BackupCatalog.Prune(destinationRoot, date);
+                if (oldest != null)
+                    BackupCatalog.Prune(destinationRoot, BackupTimeline.ArchiveDate(oldest.Stamp));
                 return;
             }
 
@@ -562,8 +562,6 @@ namespace CalreZo.Services
                 result.Warnings.Add(Loc.F("Engine_FileFailed", relative, ex.Message));
             }
         }
-
-        internal static bool SameTime(DateTime a, DateTime b) => Math.Abs((a - b).TotalSeconds) < 2.1;
 
         private void Report(int percentage, string status, bool force = false)
         {

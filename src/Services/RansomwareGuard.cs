@@ -108,7 +108,7 @@ namespace CalreZo.Services
             {
                 if (old.TryGetValue(file.RelativePath, out var was))
                 {
-                    if (was.Size == file.Size && BackupService.SameTime(was.Modified, file.Modified)) continue;
+                    if (was.Size == file.Size && BackupTimeline.SameTime(was.Modified, file.Modified)) continue;
                     report.ChangedFiles++;
                     touched.Add(file);
                 }

@@ -268,7 +268,7 @@ public class RemoteBackupService
             var file = files[i];
             var entry = new CatalogEntry { Path = file.Relative, Size = file.Info.Length, Modified = file.Info.LastWriteTime };
             var known = before.TryGetValue(file.Relative, out var old);
-            var unchanged = known && old!.Size == entry.Size && BackupService.SameTime(old.Modified, entry.Modified);
+            var unchanged = known && old!.Size == entry.Size && BackupTimeline.SameTime(old.Modified, entry.Modified);
             if (unchanged && result.BackupType != BackupType.Full && !force.Contains(file.Relative))
             {
                 entry.Hash = old!.Hash;

@@ -677,7 +677,7 @@ public sealed class BackupTimeline : IDisposable
         return Directory.GetLastWriteTime(DestinationRoot);
     }
 
-    private static DateTime ArchiveDate(string stamp)
+    internal static DateTime ArchiveDate(string stamp)
     {
         return DateTime.TryParseExact(stamp, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None,
             out var date)
@@ -686,7 +686,7 @@ public sealed class BackupTimeline : IDisposable
     }
 
     /// <summary>Deux dates distantes de moins de deux secondes environ sont tenues pour egales.</summary>
-    private static bool SameTime(DateTime a, DateTime b) => Math.Abs((a - b).TotalSeconds) < 2.1;
+    internal static bool SameTime(DateTime a, DateTime b) => Math.Abs((a - b).TotalSeconds) < 2.1;
 
     public void Dispose()
     {
