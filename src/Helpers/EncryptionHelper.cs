@@ -38,6 +38,16 @@ namespace CalreZo.Helpers
             await EncryptAsync(input, output, key, ct);
         }
 
+        /// <summary>Chiffre un flux vers un fichier ; rend l'empreinte (celle de <see cref="FileHash"/>) du contenu en clair, lu une seule fois.</summary>
+        public static async Task<string> EncryptAndHashAsync(Stream input, string destination, DerivedKey key, CancellationToken ct)
+        {
+            using var sha = SHA256.Create();
+            await using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
+            await using (var hashing = new CryptoStream(input, sha, CryptoStreamMode.Read, leaveOpen: true))
+                await EncryptAsync(hashing, output, key, ct);
+            return Convert.ToHexString(sha.Hash!);
+        }
+
         private static async Task EncryptAsync(Stream input, Stream output, DerivedKey key, CancellationToken ct)
         {
             var iv = RandomNumberGenerator.GetBytes(IvSize);

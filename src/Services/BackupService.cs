@@ -254,7 +254,7 @@ namespace CalreZo.Services
             }
         }
 
-        /// <summary>Copie (ou chiffre) un fichier source ; renvoie l'empreinte de son contenu.</summary>
+        /// <summary>Relit une copie écrite (déchiffrée au besoin) ; renvoie l'empreinte de son contenu.</summary>
         private static async Task<string> CopyHashAsync(string copy, string? password, CancellationToken ct)
         {
             if (password != null) return await EncryptionHelper.DecryptToHashAsync(copy, password, ct);
@@ -284,16 +284,13 @@ namespace CalreZo.Services
             }
         }
 
+        /// <summary>Copie (ou chiffre) un fichier source ; renvoie l'empreinte de son contenu, lu une seule fois.</summary>
         private static async Task<string> CopyFileAsync(FileInfo source, string target, DerivedKey? key, CancellationToken ct)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             await using var input = OpenSource(source);
             if (key != null)
-            {
-                var hash = await FileHash.ComputeAsync(input, ct);
-                await EncryptionHelper.EncryptFileAsync(source.FullName, target, key, ct);
-                return hash;
-            }
+                return await EncryptionHelper.EncryptAndHashAsync(input, target, key, ct);
 
             await using var output = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None,
                 AppSettingsService.Instance.CopyBufferSize, FileOptions.Asynchronous);
