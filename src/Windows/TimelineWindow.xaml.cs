@@ -68,7 +68,10 @@ namespace CalreZo.Windows
         private async void DestinationBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (DestinationBox.SelectedItem is TimelineDestinationItem destination && destination != _viewModel.SelectedDestination)
+            {
+                _passwordGiven = false; // autre destination : la première demande n'est pas un refus
                 await _viewModel.OpenAsync(destination);
+            }
         }
 
         private async void PointsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
