@@ -312,38 +312,26 @@ public class RemoteBackupService
     /// rend l'empreinte de son contenu.</summary>
     private async Task<string> SendFileAsync(FileInfo source, string target, DerivedKey? key, string staging, CancellationToken ct)
     {
-        string hash;
+        var encrypted = key == null ? null : Path.Combine(staging, Guid.NewGuid().ToString("N") + ".enc");
         try
         {
-            await using var input = BackupService.OpenSource(source);
-            hash = await FileHash.ComputeAsync(input, ct);
-        }
-        catch (IOException ex)
-        {
-            throw new SourceReadException(ex.Message, ex);
-        }
-        if (key == null)
-        {
-            await Remote(s => s.UploadAsync(() => Open(source.FullName), target + TempSuffix, ct), ct);
-            return hash;
-        }
-        var encrypted = Path.Combine(staging, Guid.NewGuid().ToString("N") + ".enc");
-        try
-        {
+            string hash;
             try
             {
-                await EncryptionHelper.EncryptFileAsync(source.FullName, encrypted, key, ct);
+                // Chiffrée, la source n'est lue qu'une fois : empreinte prise pendant le chiffrement.
+                await using var input = BackupService.OpenSource(source);
+                hash = encrypted == null ? await FileHash.ComputeAsync(input, ct) : await EncryptionHelper.EncryptAndHashAsync(input, encrypted, key!, ct);
             }
             catch (IOException ex)
             {
                 throw new SourceReadException(ex.Message, ex);
             }
-            await Remote(s => s.UploadAsync(() => File.OpenRead(encrypted), target + TempSuffix, ct), ct);
+            await Remote(s => s.UploadAsync(() => encrypted == null ? Open(source.FullName) : File.OpenRead(encrypted), target + TempSuffix, ct), ct);
             return hash;
         }
         finally
         {
-            File.Delete(encrypted);
+            if (encrypted != null) File.Delete(encrypted);
         }
 
         static Stream Open(string path)
