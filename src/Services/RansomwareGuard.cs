@@ -74,9 +74,10 @@ namespace CalreZo.Services
         {
             // Première sauvegarde (ou catalogue illisible) : aucune bonne copie à protéger.
             if (previous == null) return;
+            // Racines encore présentes, vérifiées une fois : une racine absente ne fait pas de ses fichiers des suppressions.
+            var present = previous.Roots.Where(r => Directory.Exists(r.Value)).Select(r => r.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var before = previous.Files
-                .Where(e => !e.Failed && previous.Roots.TryGetValue(e.Path.Split(Path.DirectorySeparatorChar)[0], out var root)
-                            && Directory.Exists(root)
+                .Where(e => !e.Failed && present.Contains(e.Path.Split(Path.DirectorySeparatorChar)[0])
                             && !unreadableFolders.Any(u => e.Path.StartsWith(u + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                 .Select(e => new GuardFile(e.Path, previous.OriginalPath(e.Path) ?? "", e.Size, e.Modified)).ToList();
             var now = files.Select(f => new GuardFile(f.Relative, f.Info.FullName, f.Info.Length, f.Info.LastWriteTime)).ToList();
