@@ -128,16 +128,17 @@ public class RemoteTests
     }
 
     public static IEnumerable<object[]> Sauvegardes() =>
-        from protocol in new[] { "ftp", "sftp", "s3", "webdav" }
-        from secured in new[] { false, true }
-        select new object[] { protocol, secured };
+        (from protocol in new[] { "ftp", "sftp", "s3", "webdav" }
+         from secured in new[] { false, true }
+         select new object[] { protocol, secured, secured })
+        .Append(new object[] { "sftp", false, true }); // copie simple chiffrée : fichiers .enc envoyés un à un
 
-    /// <summary>Copie simple en clair, ou archives chiffrées : deux passages, puis relecture de chaque instant comme en local.</summary>
+    /// <summary>Copie simple en clair ou chiffrée, ou archives chiffrées : deux passages, puis relecture de chaque instant comme en local.</summary>
     [Theory]
     [MemberData(nameof(Sauvegardes))]
-    public async Task Sauvegarde_DeuxPassages_MemeDispositionQuEnLocal(string protocol, bool secured)
+    public async Task Sauvegarde_DeuxPassages_MemeDispositionQuEnLocal(string protocol, bool zip, bool secured)
     {
-        var task = BackupEngineTests.NewTask("incremental", zip: secured, encrypted: secured);
+        var task = BackupEngineTests.NewTask("incremental", zip, encrypted: secured);
         var destination = new BackupDestination { Type = "ftp", Ftp = await RemoteServers.TrustedAsync(protocol) };
         var recoveryKey = secured ? await RecoveryKeyService.CreateAsync(task, task.EncryptionPassword) : null;
         Task<BackupResult> Run() => new RemoteBackupService().PerformBackupAsync(task, destination,
