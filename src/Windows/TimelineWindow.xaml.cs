@@ -104,8 +104,12 @@ namespace CalreZo.Windows
 
         private async void VersionsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (VersionsList.SelectedItem is TimelineVersionItem version)
-                await _viewModel.GoToAsync(version.PointIndex);
+            if (VersionsList.SelectedItem is not TimelineVersionItem version) return;
+            // Le point change, la liste des fichiers est refaite : le même fichier est resélectionné,
+            // ce qui recharge ses versions avec la version choisie marquée courante.
+            var path = (ItemsList.SelectedItem as TimelineEntryItem)?.RelativePath;
+            await _viewModel.GoToAsync(version.PointIndex);
+            ItemsList.SelectedItem = _viewModel.Items.FirstOrDefault(i => string.Equals(i.RelativePath, path, StringComparison.OrdinalIgnoreCase));
         }
 
         private async void Preview_Click(object sender, RoutedEventArgs e)
