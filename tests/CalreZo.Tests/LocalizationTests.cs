@@ -92,4 +92,15 @@ public class LocalizationTests
             .Select(c => $"{c.Key} ({Path.GetFileName(c.File)}, arguments passés : {c.Args})").Distinct().ToList();
         Assert.True(wrong.Count == 0, "Textes qui attendent plus d'arguments que l'appel n'en passe :\n" + string.Join("\n", wrong));
     }
+
+    [Fact]
+    public void ChaqueCleFrancaise_EstTraduite_AvecLesMemesArguments()
+    {
+        var placeholders = new Regex(@"(?<!\{)\{\d+[^}]*\}");
+        string Expected(string text) => string.Join(" ", placeholders.Matches(text).Select(m => m.Value).Distinct().Order());
+        var wrong = new[] { "en", "nl" }.SelectMany(language => French
+            .Where(f => !LocalizationManager.Instance.Translations[language].TryGetValue(f.Key, out var text) || Expected(text) != Expected(f.Value))
+            .Select(f => $"{f.Key} ({language})")).ToList();
+        Assert.True(wrong.Count == 0, "Clés non traduites ou aux arguments différents :\n" + string.Join("\n", wrong));
+    }
 }
