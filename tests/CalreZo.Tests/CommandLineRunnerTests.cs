@@ -175,11 +175,16 @@ public class CommandLineRunnerTests
         task.Destinations[0].Enabled = true;
         Assert.Equal(CommandLine.ExitSuccess, (await RunAsync("--sauvegarde", "Photos", "-q")).Code);
 
-        // Sous Linux, la vérification s'arrête à l'alerte WinForms que nomme le service : elle a bien été lancée.
-        var verify = await RunAsync("--verifier", "Photos");
-        Assert.Equal(CommandLine.ExitError, verify.Code);
-        Assert.Contains("Vérification de \"Photos\"…", verify.Output);
-        Assert.Contains("System.Windows.Forms", verify.Output);
+        var intact = await RunAsync("--verifier", "Photos");
+        Assert.Equal(CommandLine.ExitSuccess, intact.Code);
+        Assert.Contains("Vérification de \"Photos\"…", intact.Output);
+        Assert.Contains("Copies intactes", intact.Output);
+
+        // Une copie écrasée : relue, elle ne correspond plus au fichier sauvegardé.
+        File.WriteAllText(Directory.EnumerateFiles(task.Destinations[0].Path, "c.txt", SearchOption.AllDirectories).Single(), "abîmé");
+        var damaged = await RunAsync("--verifier", "Photos");
+        Assert.Equal(CommandLine.ExitError, damaged.Code);
+        Assert.Contains("Copies abîmées ou manquantes : 1.", damaged.Output);
 
         // Dossier de destination disparu : le service le signale sans relire, la copie est en défaut.
         Directory.Delete(task.Destinations[0].Path, true);

@@ -43,7 +43,6 @@ public class VerificationTests
     [InlineData(false, true)]
     public async Task VerifierMaintenant_CopiesAbimeesOuManquantes_SignaleesPuisRecopiees(bool zip, bool encrypted)
     {
-        // Le service nomme un type WinForms (notification) : on passe par le vérificateur qu'il appelle.
         var (manager, history, scheduler, _) = await ServicesAsync();
         var task = BackupEngineTests.NewTask("incremental", zip, encrypted);
         var dest = new BackupDestination { Path = TestEnvironment.NewFolder("verif") };
@@ -102,11 +101,9 @@ public class VerificationTests
         task.ProtectionHold = new ProtectionHold();
         await verification.CheckDueAsync();
         task.ProtectionHold = null;
-        var started = await Record.ExceptionAsync(verification.CheckDueAsync);
+        await verification.CheckDueAsync();
         settings.VerifyFullEnabled = false;
-        // Sous Linux, la vérification lancée bute sur la notification (type WinForms) : elle a bien été lancée.
-        if (started is not FileNotFoundException { Message: var m } || !m.Contains("System.Windows.Forms"))
-            Assert.True(DateTime.Now - due.LastFullVerification < TimeSpan.FromMinutes(1));
+        Assert.True(DateTime.Now - due.LastFullVerification < TimeSpan.FromMinutes(1));
     }
 
     [Fact]
