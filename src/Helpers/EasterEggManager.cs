@@ -273,11 +273,12 @@ namespace CalreZo.Helpers
             var element = sender as FrameworkElement;
             var window = Window.GetWindow(element);
 
-            if (window != null)
+            // Une fenêtre ne se transforme pas : c'est son contenu qui tourne.
+            if (window?.Content is UIElement content)
             {
                 var rotateTransform = new RotateTransform(0);
-                window.RenderTransform = rotateTransform;
-                window.RenderTransformOrigin = new Point(0.5, 0.5);
+                content.RenderTransform = rotateTransform;
+                content.RenderTransformOrigin = new Point(0.5, 0.5);
 
                 var animation = new DoubleAnimation
                 {
@@ -289,7 +290,7 @@ namespace CalreZo.Helpers
 
                 animation.Completed += (s, e) =>
                 {
-                    window.RenderTransform = null;
+                    content.RenderTransform = null;
 
                     MessageBox.Show(
                         Loc.T("Egg_Rotation"),
@@ -370,6 +371,11 @@ namespace CalreZo.Helpers
 
                 timer.Tick += (s, e) =>
                 {
+                    if (DateTime.Today != today)
+                    {
+                        timer.Stop();
+                        return;
+                    }
                     MessageBox.Show(
                         Loc.T("Egg_AprilFool"),
                         Loc.T("Egg_AprilFoolTitle"),

@@ -46,6 +46,7 @@ namespace CalreZo.Services
             catch (Exception ex)
             {
                 Logger.Warning($"[Historique] Chargement impossible : {ex.Message}");
+                throw; // un historique vide serait enregistre par-dessus
             }
         }
 

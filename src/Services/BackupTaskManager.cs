@@ -46,12 +46,12 @@ namespace CalreZo.Services
             catch (OperationCanceledException)
             {
                 Logger.Log("Timeout lors du chargement des taches");
-                _tasks = new List<BackupTask>();
+                throw; // une liste vide serait enregistree par-dessus les taches
             }
             catch (Exception ex)
             {
                 Logger.Log($"Erreur lors du chargement des taches : {ex.Message}");
-                _tasks = new List<BackupTask>();
+                throw;
             }
         }
 

@@ -257,7 +257,14 @@ public class RemoteBackupService
                         entry.Hash = await remote.SendFileAsync(file.Info, target, key, staging, ct);
                         if (known && keepVersions && !unchanged)
                         {
-                            await remote.Remote(s => s.MoveAsync(target, StoragePath.Combine(versionRoot, target), ct), ct);
+                            try
+                            {
+                                await remote.Remote(s => s.MoveAsync(target, StoragePath.Combine(versionRoot, target), ct), ct);
+                            }
+                            catch (FileNotFoundException)
+                            {
+                                // Déjà absent du serveur : rien à ranger.
+                            }
                         }
                         await remote.Remote(s => s.MoveAsync(target + TempSuffix, target, ct), ct);
                         result.ProcessedFiles++;

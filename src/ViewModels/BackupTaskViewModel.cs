@@ -143,7 +143,7 @@ namespace CalreZo.ViewModels
         public bool IsVerifying
         {
             get => _isVerifying;
-            set { _isVerifying = value; OnPropertyChanged(); OnPropertyChanged(nameof(VerificationText)); OnPropertyChanged(nameof(CanVerifyNow)); }
+            set { _isVerifying = value; OnPropertyChanged(); OnPropertyChanged(nameof(VerificationText)); OnPropertyChanged(nameof(CanVerifyNow)); OnPropertyChanged(nameof(HasVerificationProblem)); OnPropertyChanged(nameof(ShowVerification)); }
         }
 
         public string? VerificationProgressText

@@ -203,6 +203,25 @@ public class RemoteTests
         Assert.Equal(Loc.T("Remote_FtpAuthFailed"), Assert.Single(result.Errors));
     }
 
+    /// <summary>Copie modifiée déjà absente du serveur (effacée, passage interrompu) : rien à ranger dans les versions.</summary>
+    [Fact]
+    public async Task Sauvegarde_CopieModifieeAbsenteDuServeur_NouvelleVersionEnvoyee()
+    {
+        var task = BackupEngineTests.NewTask("incremental", zip: false, encrypted: false);
+        var destination = new BackupDestination { Type = "ftp", Ftp = RemoteServers.Config("ftp") };
+        Task<BackupResult> Run() => new RemoteBackupService().PerformBackupAsync(task, destination,
+            ct => RemoteTransferService.OpenStorageAsync(destination.Ftp, ct), CancellationToken.None);
+        Assert.Equal(BackupStatus.Success, (await Run()).Status);
+        using (var storage = await RemoteBackupService.OpenTaskStorageAsync(task, destination, CancellationToken.None))
+            await storage.DeleteFileAsync("A/a.txt", CancellationToken.None);
+
+        BackupEngineTests.Write(Path.Combine(task.SourceFolders[0], "a.txt"), "a v2 plus longue");
+        await Task.Delay(1100); // un catalogue par seconde
+        var second = await Run();
+        Assert.True(second.Status == BackupStatus.Success, string.Join("\n", second.Errors));
+        Assert.Equal(1, second.ProcessedFiles);
+    }
+
     /// <summary>Source contenant le dossier temporaire (le profil entier sous Windows) : le transit se fait ailleurs.</summary>
     [Fact]
     public async Task Sauvegarde_CompresseeAvecTemporaireDansLaSource_TransitHorsDesSources()

@@ -212,6 +212,29 @@ public class RestoreTests
         Assert.Equal("a v2 plus longue", await RestoreToFolderAsync(vm, "a.txt"));
     }
 
+    [Fact]
+    public async Task Frise_PointIllisible_NeMontrePlusLePrecedent_EtSeRelitEnsuite()
+    {
+        var task = NewTask("incremental", false, false);
+        var (dest, first) = await TwoRunsAsync(task);
+        using var vm = new TimelineViewModel(task, null);
+        await vm.OpenAsync(vm.Destinations.Single());
+        var catalog = BackupCatalog.List(dest)[^1].Path;
+        var content = File.ReadAllBytes(catalog);
+        File.WriteAllText(catalog, "{ illisible");
+
+        await vm.GoToAsync(1);
+        Assert.Null(vm.Snapshot);
+        Assert.Empty(vm.Items);
+
+        // Le même point, redevenu lisible, se relit.
+        File.WriteAllBytes(catalog, content);
+        await vm.GoToAsync(1);
+        Assert.Equal(first, vm.CurrentPoint!.Point.Date);
+        vm.OpenFolder("A");
+        Assert.Equal("a v1", await RestoreToFolderAsync(vm, "a.txt"));
+    }
+
     /// <summary>Progress&lt;T&gt; rapporte sur le pool : ici tout de suite, dans l'ordre.</summary>
     private sealed class Collect<T>(Action<T> report) : IProgress<T>
     {

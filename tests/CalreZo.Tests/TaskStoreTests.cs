@@ -63,6 +63,19 @@ public class TaskStoreTests
     }
 
     [Fact]
+    public async Task FichierDeTachesIllisible_ChargementEnErreur_FichierGarde()
+    {
+        ResetTasks();
+        const string unreadable = """{ "Taches": "ailleurs" }""";
+        File.WriteAllText(TasksFile, unreadable);
+        await Assert.ThrowsAnyAsync<Exception>(() => new BackupTaskManager().LoadTasksAsync());
+        Assert.Equal(unreadable, File.ReadAllText(TasksFile));
+
+        File.WriteAllText(Path.Combine(TestEnvironment.DataFolder, "tasks.json"), unreadable);
+        await Assert.ThrowsAnyAsync<Exception>(() => new ConfigurationService().LoadTasksAsync());
+    }
+
+    [Fact]
     public async Task Validation_RefuseNomVideSansSourceSansDestinationEtDoublon()
     {
         ResetTasks();

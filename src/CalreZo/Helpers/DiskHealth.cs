@@ -278,7 +278,7 @@ public static class DiskHealth
         }
 
         // Win32_DiskDrive.Status is a second opinion ; "Pred Fail" means the medium predicts its own failure.
-        if (!string.IsNullOrEmpty(win32Status) && !win32Status.Equals("OK", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(win32Status, "Pred Fail", StringComparison.OrdinalIgnoreCase))
         {
             state = DiskHealthState.Failing;
             reason = Loc.T("Disk_ReasonPredictedFailure");

@@ -29,7 +29,8 @@ public class ConfigurationService
         }
         catch
         {
-            return new List<BackupTask>();
+            // Fichier illisible : pas de liste vide que le prochain enregistrement écrirait par-dessus.
+            throw;
         }
     }
 

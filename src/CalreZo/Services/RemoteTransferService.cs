@@ -469,7 +469,15 @@ public static class RemoteTransferService
         public static async Task<SftpStorage> OpenAsync(FtpConfig config, CancellationToken cancellationToken)
         {
             var storage = new SftpStorage(config);
-            await storage.ConnectAsync(cancellationToken);
+            try
+            {
+                await storage.ConnectAsync(cancellationToken);
+            }
+            catch
+            {
+                storage.Dispose();
+                throw;
+            }
             return storage;
         }
 
@@ -637,7 +645,15 @@ public static class RemoteTransferService
         public static async Task<FtpStorage> OpenAsync(FtpConfig config, CancellationToken cancellationToken)
         {
             var storage = new FtpStorage(config);
-            await storage.ConnectAsync(cancellationToken);
+            try
+            {
+                await storage.ConnectAsync(cancellationToken);
+            }
+            catch
+            {
+                storage.Dispose();
+                throw;
+            }
             return storage;
         }
 

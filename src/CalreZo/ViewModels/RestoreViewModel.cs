@@ -517,7 +517,7 @@ namespace CalreZo.ViewModels
                     SelectedBackupFile, 
                     tempZipPath, 
                     DecryptionPassword,
-                    CancellationToken.None);
+                    _cancellationTokenSource?.Token ?? CancellationToken.None);
                 
                 RestoreProgress = 40;
                 CurrentFile = Loc.T("Restore_ExtractingFiles");
@@ -555,7 +555,7 @@ namespace CalreZo.ViewModels
             {
                 // Fallback: remove .enc extension
                 var encryptedName = Path.GetFileName(SelectedBackupFile);
-                originalFileName = encryptedName.EndsWith(".enc") 
+                originalFileName = encryptedName.EndsWith(".enc", StringComparison.OrdinalIgnoreCase) 
                     ? encryptedName.Substring(0, encryptedName.Length - 4) 
                     : "decrypted_file";
             }
@@ -579,7 +579,7 @@ namespace CalreZo.ViewModels
                 SelectedBackupFile, 
                 outputPath, 
                 DecryptionPassword,
-                CancellationToken.None);
+                _cancellationTokenSource?.Token ?? CancellationToken.None);
             
             RestoreProgress = 100;
             CurrentFile = Loc.F("Restore_FileRestored", originalFileName);
@@ -667,6 +667,7 @@ namespace CalreZo.ViewModels
                     // Conserver les dates/attributs d'origine si demandé
                     if (RestorePermissions)
                         TryRestoreFileMetadata(sourceFile, targetPath);
+                    written++;
                 }
                 catch (OperationCanceledException)
                 {
@@ -678,8 +679,7 @@ namespace CalreZo.ViewModels
                     failed++;
                 }
 
-                written++;
-                RestoreProgress = 5 + (int)(written * 90.0 / filesArr.Length);
+                RestoreProgress = 5 + (int)((written + failed) * 90.0 / filesArr.Length);
                 RestoreStatus = Loc.F("Restore_FilesRestored", (object)written, (object)filesArr.Length);
             }
 

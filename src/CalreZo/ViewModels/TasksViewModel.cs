@@ -123,6 +123,19 @@ namespace CalreZo.ViewModels
             }
         }
 
+        /// <summary>Commande lancee sans attente : son erreur s'affiche comme celle des autres commandes.</summary>
+        private static async void ShowErrors(Task command)
+        {
+            try
+            {
+                await command;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, Loc.T("Common_Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
         private void CancelTask(BackupTaskViewModel vm)
         {
             if (vm?.CancellationTokenSource == null || !vm.IsRunning)
@@ -228,10 +241,10 @@ namespace CalreZo.ViewModels
             RestoreTaskCommand = new RelayCommand<BackupTask>(RestoreTask);
             ToggleTaskCommand = new RelayCommand<BackupTaskViewModel>(ToggleTask);
             CancelTaskCommand = new RelayCommand<BackupTaskViewModel>(CancelTask);
-            EjectDiskCommand = new RelayCommand<BackupTaskViewModel>(vm => _ = EjectDiskAsync(vm));
-            ReviewHoldCommand = new RelayCommand<BackupTaskViewModel>(vm => _ = ReviewHoldAsync(vm));
-            ReleaseHoldCommand = new RelayCommand<BackupTaskViewModel>(vm => _ = ReleaseHoldAsync(vm));
-            VerifyNowCommand = new RelayCommand<BackupTaskViewModel>(vm => _ = VerifyNowAsync(vm));
+            EjectDiskCommand = new RelayCommand<BackupTaskViewModel>(vm => ShowErrors(EjectDiskAsync(vm)));
+            ReviewHoldCommand = new RelayCommand<BackupTaskViewModel>(vm => ShowErrors(ReviewHoldAsync(vm)));
+            ReleaseHoldCommand = new RelayCommand<BackupTaskViewModel>(vm => ShowErrors(ReleaseHoldAsync(vm)));
+            VerifyNowCommand = new RelayCommand<BackupTaskViewModel>(vm => ShowErrors(VerifyNowAsync(vm)));
 
             // S'abonner aux événements
             _taskManager.TaskAdded += OnTaskAdded;
@@ -663,7 +676,6 @@ namespace CalreZo.ViewModels
                     Loc.T("Common_Error"),
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
-                throw;
             }
         }
 

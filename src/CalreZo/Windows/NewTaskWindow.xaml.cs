@@ -1793,6 +1793,9 @@ namespace CalreZo.Windows
         {
             if (!ValidateForm()) return;
 
+            // Un second clic pendant l'enregistrement créerait la tâche en double.
+            var button = (UIElement)sender;
+            button.IsEnabled = false;
             try
             {
                 var task = _editingTask ?? new BackupTask();
@@ -1881,6 +1884,10 @@ namespace CalreZo.Windows
             catch (Exception ex)
             {
                 MessageBox.Show(Loc.F("NewTask_SaveError", ex.Message), Loc.T("Common_Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                button.IsEnabled = true;
             }
         }
 
@@ -2013,8 +2020,7 @@ namespace CalreZo.Windows
             try
             {
                 BtnNewRecoveryKey.IsEnabled = false;
-                _editingTask.EncryptionPassword = password;
-                var key = await RecoveryKeyService.CreateAsync(_editingTask, password);
+                var key = await RecoveryKeyService.CreateAsync(_editingTask, _editingTask.EncryptionPassword);
                 await _taskManager.SaveTasksAsync();
                 RecoveryKeyWindow.Show(this, _editingTask.Name, key,
                     _editingTask.Destinations.Where(d => !d.IsRemote).Select(d => d.Path));

@@ -53,7 +53,7 @@ public sealed class SourceFolderItem : ObservableItem
         if (!string.IsNullOrEmpty(name))
             return name;
 
-        return path.StartsWith(@"\\") ? trimmed : Loc.F("Source_DriveRoot", trimmed.TrimEnd(':') + ":");
+        return path.StartsWith(@"\\") ? trimmed : Loc.F("Source_DriveRoot", trimmed.TrimEnd('\\', '/', ':') + ":");
     }
 }
 

@@ -126,6 +126,7 @@ namespace CalreZo.ViewModels
         {
             SelectedDestination = destination;
 
+            _loadVersion++;
             _timeline?.Dispose();
             _timeline = null;
             _snapshot = null;
@@ -202,7 +203,7 @@ namespace CalreZo.ViewModels
             {
                 var snapshot = await LoadWithPasswordAsync(Points[index].Point);
                 if (version != _loadVersion) return;
-                if (snapshot == null) { StatusText = Loc.T("Timeline_PasswordNeeded"); return; }
+                if (snapshot == null) { _snapshot = null; Items.Clear(); StatusText = Loc.T("Timeline_PasswordNeeded"); return; }
                 _snapshot = snapshot;
 
                 BuildTree(snapshot);
@@ -242,6 +243,7 @@ namespace CalreZo.ViewModels
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
+                _snapshot = null;
                 StatusText = Loc.F("Timeline_ReadError", ex.Message);
                 Items.Clear();
             }

@@ -63,7 +63,8 @@ public sealed class EmailReportService : IDisposable
         if (isWarning && !settings.EmailOnWarning) return;
         if (!isError && !isWarning) return;
         if (result.AlreadyRunning) return;
-        if (!ShouldSend($"{task.Id}:{(isError ? "error" : "warning")}")) return;
+        var key = $"{task.Id}:{(isError ? "error" : "warning")}";
+        if (!ShouldSend(key)) return;
 
         var lines = new List<string>
         {
@@ -77,16 +78,18 @@ public sealed class EmailReportService : IDisposable
         lines.Add(Loc.F("Email_FilesLine", result.ProcessedFiles,
             Helpers.SizeFormatter.FormatBytes(result.ProcessedSize)));
 
-        await SendAsync(settings,
+        if (!await SendAsync(settings,
             Loc.F(isError ? "Email_FailureSubject" : "Email_WarningSubject", task.Name),
-            string.Join(Environment.NewLine, lines));
+            string.Join(Environment.NewLine, lines)))
+            lock (_lastSent) _lastSent.Remove(key); // non partie : la suivante le sera
     }
 
     public async Task ReportVerificationProblemAsync(BackupTask task, string destination, string problem)
     {
         var settings = _settings.Current;
         if (!IsConfigured(settings) || !settings.EmailOnFailure || task is null) return;
-        if (!ShouldSend($"{task.Id}:verify:{destination}")) return;
+        var key = $"{task.Id}:verify:{destination}";
+        if (!ShouldSend(key)) return;
 
         var lines = new List<string>
         {
@@ -99,8 +102,9 @@ public sealed class EmailReportService : IDisposable
             Loc.T("Email_VerificationAdvice")
         };
 
-        await SendAsync(settings, Loc.F("Email_VerificationSubject", task.Name),
-            string.Join(Environment.NewLine, lines));
+        if (!await SendAsync(settings, Loc.F("Email_VerificationSubject", task.Name),
+            string.Join(Environment.NewLine, lines)))
+            lock (_lastSent) _lastSent.Remove(key); // non partie : la suivante le sera
     }
 
     public static bool WeeklyDue(AppSettings settings, DateTime now)
@@ -288,7 +292,9 @@ public sealed class EmailReportService : IDisposable
             foreach (var recipient in recipients)
                 message.To.Add(recipient);
 
-            await client.SendMailAsync(message);
+            // Timeout ne vaut que pour l'envoi synchrone.
+            using var timeout = new CancellationTokenSource(client.Timeout);
+            await client.SendMailAsync(message, timeout.Token);
         }
         finally
         {
