@@ -392,16 +392,16 @@ namespace CalreZo
         {
             try
             {
-                var st = AppSettingsService.Instance.Current;
-                string lang = LocalizationManager.ResolveLanguage(st.Language, st.LanguageIndex);
+                var settings = AppSettingsService.Instance.Current;
+                string lang = LocalizationManager.ResolveLanguage(settings.Language, settings.LanguageIndex);
                 LocalizationManager.Instance.SetLanguage(lang);
 
                 // Normaliser les paramètres.
-                if (st.Language != lang)
+                if (settings.Language != lang)
                 {
-                    st.Language = lang;
-                    st.LanguageIndex = null;
-                    AppSettingsService.Instance.Save(st);
+                    settings.Language = lang;
+                    settings.LanguageIndex = null;
+                    AppSettingsService.Instance.Save(settings);
                 }
 
                 // Culture de l'interface, pour les formats de date.
