@@ -47,8 +47,7 @@ public sealed class DiskWatcherService : IDisposable
     /// </summary>
     public void Start(Window window, TimeSpan firstCheckDelay)
     {
-        var condensedWindow = new WindowInteropHelper(window);
-        var hwnd = condensedWindow.EnsureHandle();
+        var hwnd = new WindowInteropHelper(window).EnsureHandle();
         _hwndSource = HwndSource.FromHwnd(hwnd);
         _hwndSource?.AddHook(WndProc);
         _pollTimer = new Timer(_ => _ = CheckAsync(), null, firstCheckDelay, PollPeriod);
