@@ -91,12 +91,10 @@ public static class DiskBackupPolicy
         if (justConnected)
         {
             reason = Loc.T("Engine_ReasonPlugged");
-            DateTime? lastDate = destination.LastSuccessfulRun?.Date;
-            return lastDate != now.Date;
+            return destination.LastSuccessfulRun?.Date != now.Date;
         }
 
         reason = Loc.T("Engine_ReasonConnected");
-        DateTime? runDate = destination.LastRun?.Date;
-        return runDate != now.Date;
+        return destination.LastRun?.Date != now.Date;
     }
 }
