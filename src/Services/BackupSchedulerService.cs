@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -286,14 +285,14 @@ namespace CalreZo.Services
                             // Au branchement : une sauvegarde planifiee est ratee (rattrapage
                             // si la tache s'y prete), un disque jamais ete sur place est un
                             // simple rappel des la premiere tentative.
-                            var certain = destination.RunOnDiskConnect
-                                          || trigger == BackupTrigger.Scheduled;
+                            var catchUpOnConnect = destination.RunOnDiskConnect
+                                                   || trigger == BackupTrigger.Scheduled;
                             part = new BackupResult
                             {
                                 Status = BackupStatus.Error,
                                 DiskNotConnected = true,
-                                Errors = { Loc.F(certain ? "Engine_DiskMissingCatchUp"
-                                                         : "Engine_DiskMissingRetry", label) }
+                                Errors = { Loc.F(catchUpOnConnect ? "Engine_DiskMissingCatchUp"
+                                                                  : "Engine_DiskMissingRetry", label) }
                             };
                             destination.LastError = part.Errors[0];
                             MergeDestinationResult(result, part, prefix);
