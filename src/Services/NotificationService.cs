@@ -23,10 +23,10 @@ namespace CalreZo.Services
 
         public NotificationService()
         {
-            var roamingPath = Path.Combine(
+            var dataFolder = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "CalreZo");
-            _settingsPath = Path.Combine(roamingPath, "settings.json");
+            _settingsPath = Path.Combine(dataFolder, "settings.json");
 
             LoadSettings();
         }
