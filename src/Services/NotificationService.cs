@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Windows;
 using Newtonsoft.Json;
 using CalreZo.Models;
 using CalreZo.Helpers;
@@ -37,8 +35,7 @@ namespace CalreZo.Services
             {
                 if (File.Exists(_settingsPath))
                 {
-                    var json = File.ReadAllText(_settingsPath);
-                    _settings = JsonConvert.DeserializeObject<AppSettings>(json);
+                    _settings = JsonConvert.DeserializeObject<AppSettings>(File.ReadAllText(_settingsPath));
                 }
                 else
                 {
