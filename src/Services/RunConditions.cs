@@ -6,7 +6,7 @@ using CalreZo.Models;
 namespace CalreZo.Services
 {
     /// <summary>
-    /// Conditions d'execution d'une tache planifiee (v3.2).
+    /// Conditions d'execution d'une tache planifiee.
     ///
     /// Une sauvegarde automatique peut ne pas etre souhaitable a tout moment : sur batterie
     /// (on draine l'autonomie d'un portable), ou sur une connexion limitee (tethering,
