@@ -110,7 +110,7 @@ namespace CalreZo.Services
                 .DefaultIfEmpty(null)
                 .Max();
 
-            var candidates = (activeDestinations.Count > 0 ? activeDestinations.Cast<BackupDestination>().ToList() : new List<BackupDestination> { null })
+            var candidates = (activeDestinations.Count > 0 ? activeDestinations : new List<BackupDestination> { null })
                 .Select(d =>
                 {
                     var last = d?.LastSuccessfulRun ?? (single ? (task.LastSuccessfulRun ?? historySuccess) : null);
