@@ -281,10 +281,10 @@ public sealed class BackupTimeline : IDisposable
             var last = versions.Count > 0 ? versions[^1] : null;
             // Sauf entre deux instants de copie courante, les dates de modification sont comparees avec une
             // marge de deux secondes.
-            var exact = point.Source != TimelineSource.CurrentCopy
-                        || last == null || last.Snapshot.Point.Source != TimelineSource.CurrentCopy;
+            var withMargin = point.Source != TimelineSource.CurrentCopy
+                             || last == null || last.Snapshot.Point.Source != TimelineSource.CurrentCopy;
             if (last != null && last.Entry.Size == entry.Size &&
-                (exact ? SameTime(last.Entry.Modified, entry.Modified) : last.Entry.Modified == entry.Modified))
+                (withMargin ? SameTime(last.Entry.Modified, entry.Modified) : last.Entry.Modified == entry.Modified))
             {
                 versions[^1] = new FileVersion
                 {
