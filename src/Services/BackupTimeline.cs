@@ -415,7 +415,7 @@ public sealed class BackupTimeline : IDisposable
         if (snapshot.Point.Source is TimelineSource.Catalog or TimelineSource.CurrentCopy)
         {
             var stamp = snapshot.Point.Date.ToString("yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture);
-            var versions = Path.Combine(DestinationRoot, "CalreZo-Versions");
+            var versions = Path.Combine(DestinationRoot, BackupService.VersionsFolder);
             if (Directory.Exists(versions))
             {
                 // Du plus ancien au plus recent : le premier dossier posterieur a l'instant garde l'etat d'alors.
@@ -473,13 +473,13 @@ public sealed class BackupTimeline : IDisposable
             var stamp = snapshot.Point.Date.ToString("yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture);
             if (_versionFolders == null)
             {
-                var versions = await WithStorageAsync(() => _storage!.ListAsync("CalreZo-Versions", cancellationToken));
+                var versions = await WithStorageAsync(() => _storage!.ListAsync(BackupService.VersionsFolder, cancellationToken));
                 _versionFolders = versions.Where(i => i.IsDirectory).Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal).ToList();
             }
 
             foreach (var folder in _versionFolders.Where(n => n.Length == stamp.Length && string.CompareOrdinal(n, stamp) > 0))
             {
-                found = await Search(StoragePath.Combine("CalreZo-Versions", folder));
+                found = await Search(StoragePath.Combine(BackupService.VersionsFolder, folder));
                 if (found != null) break;
             }
         }
@@ -642,8 +642,8 @@ public sealed class BackupTimeline : IDisposable
             .Where(d =>
             {
                 var name = Path.GetFileName(d);
-                return !string.Equals(name, "CalreZo-Versions", StringComparison.OrdinalIgnoreCase) &&
-                       !string.Equals(name, "CalreZo-Catalogue", StringComparison.OrdinalIgnoreCase);
+                return !string.Equals(name, BackupService.VersionsFolder, StringComparison.OrdinalIgnoreCase) &&
+                       !string.Equals(name, BackupCatalog.FolderName, StringComparison.OrdinalIgnoreCase);
             });
     }
 
@@ -662,7 +662,7 @@ public sealed class BackupTimeline : IDisposable
     {
         try
         {
-            var metaPath = Path.Combine(DestinationRoot, ".backup-metadata.json");
+            var metaPath = Path.Combine(DestinationRoot, BackupService.MetadataFile);
             if (File.Exists(metaPath))
             {
                 var meta = JsonConvert.DeserializeObject<BackupMetadata>(File.ReadAllText(metaPath));
