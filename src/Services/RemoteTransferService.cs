@@ -283,16 +283,16 @@ public static class RemoteTransferService
             return root;
         }
         var firstComponent = "/" + root.Split('/', StringSplitOptions.RemoveEmptyEntries)[0];
-        bool confined;
+        bool firstComponentExists;
         try
         {
-            confined = client.Exists(firstComponent);
+            firstComponentExists = client.Exists(firstComponent);
         }
         catch (SshException)
         {
-            confined = false;
+            firstComponentExists = false;
         }
-        var adapted = confined ? root : workingDirectory + root;
+        var adapted = firstComponentExists ? root : workingDirectory + root;
         if (adapted != root)
         {
             Logger.Info($"[SFTP] Dossier distant {root} compris comme {adapted} (espace de connexion).");
