@@ -7,7 +7,7 @@ public static class CommandLineRunner
 {
     internal static Func<Task<(BackupTaskManager, BackupHistoryService)>> ServicesFactory = DefaultServicesAsync;
 
-    private static int _lastPercentage = -1;
+    private static int _lastStep = -1;
 
     private static async Task<(BackupTaskManager, BackupHistoryService)> DefaultServicesAsync()
     {
@@ -247,10 +247,10 @@ public static class CommandLineRunner
             return;
 
         var step = e.Progress.Percentage / 10;
-        if (step == _lastPercentage)
+        if (step == _lastStep)
             return;
 
-        _lastPercentage = step;
+        _lastStep = step;
         ConsoleHost.WriteLine($"  {e.Progress.Percentage,3} %  {e.Progress.Status}");
     }
 
