@@ -132,9 +132,8 @@ public sealed class EmailReportService : IDisposable
 
             var since = settings.LastWeeklySummary.Value;
             var body = BuildWeeklySummary(since, now);
-            var ok = await SendAsync(settings,
-                Loc.F("Email_WeeklySubject", now.ToString("d")), body);
-            if (ok)
+            if (await SendAsync(settings,
+                Loc.F("Email_WeeklySubject", now.ToString("d")), body))
             {
                 settings.LastWeeklySummary = now;
                 _settings.Save(settings);
