@@ -680,7 +680,7 @@ namespace CalreZo.ViewModels
                 }
 
                 RestoreProgress = 5 + (int)((written + failed) * 90.0 / filesArr.Length);
-                RestoreStatus = Loc.F("Restore_FilesRestored", (object)written, (object)filesArr.Length);
+                RestoreStatus = Loc.F("Restore_FilesRestored", written, filesArr.Length);
             }
 
             RestoreProgress = 100;
@@ -724,7 +724,7 @@ namespace CalreZo.ViewModels
                     if (totalFiles > 0)
                     {
                         RestoreProgress = 40 + (int)((extractedFiles / (double)totalFiles) * 60);
-                        RestoreStatus = Loc.F("Restore_FilesExtracted", (object)extractedFiles, (object)totalFiles);
+                        RestoreStatus = Loc.F("Restore_FilesExtracted", extractedFiles, totalFiles);
                     }
 
                     if (string.IsNullOrEmpty(entry.Name))
@@ -757,7 +757,7 @@ namespace CalreZo.ViewModels
                 }
 
                 if (blocked > 0)
-                    throw new SecurityException(Loc.F("Restore_ZipSlip", (object)blocked));
+                    throw new SecurityException(Loc.F("Restore_ZipSlip", blocked));
             });
         }
 
