@@ -150,9 +150,8 @@ namespace CalreZo.ViewModels
                 BackupTimeline timeline;
                 if (destination.Remote != null)
                 {
-                    var task = SourceTask;
                     var storage = await RemoteBackupService.OpenTaskStorageAsync(SourceTask, destination.Remote, CancellationToken.None);
-                    timeline = new BackupTimeline(task, storage);
+                    timeline = new BackupTimeline(SourceTask, storage);
                 }
                 else
                 {
