@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Input;
 using CalreZo.Helpers;
 using CalreZo.Models;
-using CalreZo.ViewModels;
 using CalreZo.Services;
 using CalreZo.Windows;
 

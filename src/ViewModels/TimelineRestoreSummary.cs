@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.Windows;
-using MahApps.Metro.IconPacks;
-using CalreZo.Models;
-using CalreZo.Services;
 
 namespace CalreZo.ViewModels
 {
