@@ -250,8 +250,7 @@ namespace CalreZo.Windows
 
             LoadDestinationsForEditing(_editingTask);
 
-            var bt = _editingTask.BackupType;
-            CmbBackupType.SelectedIndex = bt switch
+            CmbBackupType.SelectedIndex = _editingTask.BackupType switch
             {
                 "incremental" => 1,
                 "differential" => 2,
