@@ -1676,10 +1676,9 @@ namespace CalreZo.Windows
                     Content = time + "   ✕",
                     ToolTip = Loc.T("NewTask_RemoveTime")
                 };
-                var removed = time;
                 chip.Click += (_, _) =>
                 {
-                    _extraTimes.Remove(removed);
+                    _extraTimes.Remove(time);
                     TxtExtraTimesWarning.Visibility = Visibility.Collapsed;
                     RefreshExtraTimes();
                 };
