@@ -9,17 +9,17 @@ using CalreZo.Windows;
 namespace CalreZo.Views
 {
     /// <summary>
-    /// [V3.2.0] Vue du tableau de bord — statistiques, action rapide, sauvegardes récentes.
+    /// Vue du tableau de bord — statistiques, action rapide, sauvegardes récentes.
     /// </summary>
     public partial class DashboardView : System.Windows.Controls.UserControl
     {
-        /// <summary>[V3.2] Période des statistiques du tableau de bord.</summary>
+        /// <summary>Période des statistiques du tableau de bord.</summary>
         private static readonly TimeSpan StatisticsPeriod = TimeSpan.FromDays(30);
 
         /// <summary>Nombre maximum de sauvegardes récentes affichées.</summary>
         private const int RecentCount = 8;
 
-        /// <summary>[V3.2.0] Rafraîchit périodiquement les durées relatives.</summary>
+        /// <summary>Rafraîchit périodiquement les durées relatives.</summary>
         private readonly System.Windows.Threading.DispatcherTimer _clock = new()
         { Interval = TimeSpan.FromMinutes(1) };
 
