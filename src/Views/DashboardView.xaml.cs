@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using CalreZo.Services;
 using CalreZo.ViewModels;
 using CalreZo.Windows;
@@ -32,8 +31,8 @@ namespace CalreZo.Views
             this.DataContextChanged += OnDataContextChanged;
             _clock.Tick += (_, _) =>
             {
-                if (this.DataContext is DashboardViewModel vm2)
-                    foreach (var r in vm2.RecentBackups) r.RefreshTime();
+                if (this.DataContext is DashboardViewModel vm)
+                    foreach (var r in vm.RecentBackups) r.RefreshTime();
             };
             this.IsVisibleChanged += (_, _) => { if (this.IsVisible) _clock.Start(); else _clock.Stop(); };
         }
@@ -64,14 +63,14 @@ namespace CalreZo.Views
                     return;
 
                 var since = DateTime.Now - StatisticsPeriod;
-                var sessionHistory = historyService.History
+                var periodHistory = historyService.History
                     .Where(h => h.TaskId != "RESTORE"
                              && h.TaskId != "VERIFY"
                              && h.StartTime >= since)
                     .ToList();
 
-                int successCount = sessionHistory.Count(h => h.Status == Models.BackupStatus.Success);
-                int warningCount = sessionHistory.Count(h =>
+                int successCount = periodHistory.Count(h => h.Status == Models.BackupStatus.Success);
+                int warningCount = periodHistory.Count(h =>
                     h.Status == Models.BackupStatus.Cancelled || h.Status == Models.BackupStatus.Warning);
 
                 vm.UpdateStatistics(
