@@ -421,8 +421,8 @@ namespace CalreZo.Views
 
             // If the entry still resolves to a known task and the run succeeded
             // (possibly with warnings), offer a shortcut to view that run in Timeline.
-            var mw = Application.Current as App;
-            var taskRef = mw?.GetTaskManager()?.GetTask(item.TaskId);
+            var app = Application.Current as App;
+            var taskRef = app?.GetTaskManager()?.GetTask(item.TaskId);
             if (taskRef != null && (item.Status == BackupStatus.Success || item.Status == BackupStatus.Warning))
             {
                 var choice = MessageBox.Show(
