@@ -9,7 +9,6 @@ using System.Windows.Shapes;
 using System.Linq;
 using CalreZo.Services;
 using CalreZo.Models;
-using CalreZo.Windows;
 
 namespace CalreZo.Views
 {
