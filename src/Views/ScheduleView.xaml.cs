@@ -314,9 +314,7 @@ namespace CalreZo.Views
             }
             foreach (var upcomingTask in upcomingTasks.OrderBy(x => x.Date).Take(10))
             {
-                var date = upcomingTask.Date;
-                var task = upcomingTask.Task;
-                var backupCard = CreateUpcomingBackupCard(date, task);
+                var backupCard = CreateUpcomingBackupCard(upcomingTask.Date, upcomingTask.Task);
                 UpcomingBackupsList.Children.Add(backupCard);
             }
         }
