@@ -449,7 +449,7 @@ namespace CalreZo
 
         private void LogMessage(string message)
         {
-            Logger.Info($"{message}");
+            Logger.Info(message);
         }
 
         private void LogException(string type, Exception exception)
