@@ -106,7 +106,7 @@ namespace CalreZo.Services
             new("zoho", "Zoho", new[] { "zoho.com", "zoho.eu" },
                 "smtp.zoho.eu", 587, true, MailAuthKind.Password),
 
-            new("other", "", Array.Empty<string>(), "", 587, true, MailAuthKind.Manual),
+            new(ManualKey, "", Array.Empty<string>(), "", 587, true, MailAuthKind.Manual),
         };
 
         public static MailProvider Manual { get; } = All.First(p => p.Key == ManualKey);
