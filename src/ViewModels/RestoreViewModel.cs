@@ -609,14 +609,14 @@ namespace CalreZo.ViewModels
 
             // Liste des fichiers à restaurer (hors archive des versions + fichiers .info orphelins).
             var allFilesArr = await Task.Run(() => Directory.GetFiles(sourceRoot, "*", SearchOption.AllDirectories));
-            var versionsPrefix = "CalreZo-Versions" + Path.DirectorySeparatorChar;
+            var versionsPrefix = BackupService.VersionsFolder + Path.DirectorySeparatorChar;
             var filesArr = allFilesArr
                 .Where(f => !f.EndsWith(".enc.info", StringComparison.OrdinalIgnoreCase))
-                .Where(f => !string.Equals(Path.GetFileName(f), ".backup-metadata.json", StringComparison.OrdinalIgnoreCase))
+                .Where(f => !string.Equals(Path.GetFileName(f), BackupService.MetadataFile, StringComparison.OrdinalIgnoreCase))
                 .Where(f => !Path.GetRelativePath(sourceRoot, f).StartsWith(versionsPrefix, StringComparison.OrdinalIgnoreCase))
                 // Catalogues d'indexation : artefacts internes, pas des fichiers de l'utilisateur.
                 .Where(f => !Path.GetRelativePath(sourceRoot, f)
-                    .StartsWith("CalreZo-Catalogue" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    .StartsWith(BackupCatalog.FolderName + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 .ToArray();
 
             if (filesArr.Length == 0)

@@ -350,7 +350,6 @@ namespace CalreZo.ViewModels
                 MessageBoxImage.Warning );
         }
 
-        // Méthodes existantes
         private void OnBackupStarted(object sender, BackupStartedEventArgs e)
         {
             Application.Current.Dispatcher.Invoke(() =>
