@@ -604,7 +604,7 @@ namespace CalreZo.Windows
             }
             else
             {
-                TxtVersionsHelp.Text = Loc.F("NewTask_VersionsFolder", Loc.Quote("CalreZo-Versions"), count);
+                TxtVersionsHelp.Text = Loc.F("NewTask_VersionsFolder", Loc.Quote(BackupService.VersionsFolder), count);
             }
 
             if (hasRemote && compressed)

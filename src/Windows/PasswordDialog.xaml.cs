@@ -144,7 +144,7 @@ namespace CalreZo.Windows
             {
                 Title = Loc.T("Recovery_Locate"),
                 Filter = Loc.T("Recovery_FileFilter") + " (*.nexkey)|*.nexkey",
-                FileName = "CalreZo-Recuperation.nexkey",
+                FileName = RecoveryKeyService.FileName,
             };
             if (dlg.ShowDialog(this) == true)
             {
