@@ -240,7 +240,7 @@ namespace CalreZo.Services
 
                 // Le pre-traitement prepare la source : rien d'utile a sauver, on s'arrete avant le premier octet.
                 var commandDestination = DestinationVariable(destinations);
-                var commandsRan = !string.IsNullOrWhiteSpace(task.PreCommand) || !string.IsNullOrWhiteSpace(task.PostCommand);
+                var hasCommands = !string.IsNullOrWhiteSpace(task.PreCommand) || !string.IsNullOrWhiteSpace(task.PostCommand);
                 var (proceed, preFailed) = await RunPreCommandAsync(task, result, commandDestination, cancellationToken);
                 if (!proceed)
                 {
@@ -453,7 +453,7 @@ namespace CalreZo.Services
                 {
                     result.Status = BackupStatus.Warning;
                 }
-                if (commandsRan)
+                if (hasCommands)
                 {
                     await RunPostCommandAsync(task, result, commandDestination);
                 }

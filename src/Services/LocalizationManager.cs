@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 
@@ -64,9 +63,9 @@ namespace CalreZo.Services
                     using var stream = assembly.GetManifestResourceStream(resource);
                     if (stream == null) continue;
                     using var reader = new StreamReader(stream);
-                    var languages = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(reader.ReadToEnd());
-                    if (languages == null) continue;
-                    foreach (var (key, values) in languages)
+                    var entries = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(reader.ReadToEnd());
+                    if (entries == null) continue;
+                    foreach (var (key, values) in entries)
                     {
                         foreach (var (lang, text) in values)
                         {
