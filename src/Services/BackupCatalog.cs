@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using CalreZo.Helpers;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;

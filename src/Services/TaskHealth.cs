@@ -1,5 +1,3 @@
-using CalreZo.Models;
-
 namespace CalreZo.Services
 {
     /// <summary>
