@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Mail;
 using System.Text;
-using CalreZo.Helpers;
 using CalreZo.Models;
 
 namespace CalreZo.Services;

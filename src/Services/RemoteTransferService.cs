@@ -13,10 +13,8 @@ using System.Threading.Tasks;
 using FluentFTP;
 using FluentFTP.Exceptions;
 using CalreZo.Helpers;
-using CalreZo.Models;
 using Renci.SshNet;
 using Renci.SshNet.Common;
-using Renci.SshNet.Sftp;
 using FtpConfig = CalreZo.Models.FtpConfig;
 
 namespace CalreZo.Services;
