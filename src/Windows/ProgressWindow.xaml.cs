@@ -1,4 +1,3 @@
-using System.Windows;
 using CalreZo.Services;
 
 namespace CalreZo.Windows
